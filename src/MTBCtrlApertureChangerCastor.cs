@@ -6,7 +6,6 @@ using MTB.Tools;
 
 namespace ZENLELIO.MTB.MicControl
 {
-	using MTBCtrlMicControlCastor;
 
     // MTBCtrlApertureChanger
 

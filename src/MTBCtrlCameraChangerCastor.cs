@@ -42,7 +42,7 @@ namespace ZENLELIO.MTB.MicControl
             // The focus stabilizer is stopped before the port moves.
             if (m_DefiniteFocus != null)
             {
-                m_DefiniteFocus.StopCmd(MTBCmdSetModes.RetAfterExec, 2000);
+                m_DefiniteFocus.StopCmd(MTBCmdSetModes.Synchronous, 2000);
             }
             base.SetPositionCmd(position, mode, timeout);
         }
@@ -64,7 +64,7 @@ namespace ZENLELIO.MTB.MicControl
 
             // With RetAfterExec the command runs on the caller's thread; otherwise it is queued on
             // the reserved thread and completion is reported later.
-            if ((mode & MTBCmdSetModes.RetAfterExec) == MTBCmdSetModes.RetAfterExec)
+            if ((mode & MTBCmdSetModes.Synchronous) == MTBCmdSetModes.Synchronous)
             {
                 SetPositionCmdAsync(param);
             }
@@ -114,7 +114,7 @@ namespace ZENLELIO.MTB.MicControl
             }
 
             // Completion handling only runs while this changer is still marked busy.
-            if ((IsBusyState & MTBCtrlModuleState.Busy) != MTBCtrlModuleState.Busy)
+            if ((IsBusyState & BusyState.Busy) != BusyState.Busy)
             {
                 return;
             }
@@ -161,8 +161,8 @@ namespace ZENLELIO.MTB.MicControl
 			if (m_StageWasOnScanPosition && stageOnScanPos)
             {
                 // stage position correction
-                int newX = m_XAxis.UseOffset(m_XAxis.Position, MTBCtrlContinual.UseOffsetReturn.OffsetOnly);
-                int newY = m_YAxis.UseOffset(m_YAxis.Position, MTBCtrlContinual.UseOffsetReturn.OffsetOnly);
+                int newX = m_XAxis.UseOffset(m_XAxis.Position, MTBCtrlContinual.UseOffsetReturn.Absolute);
+                int newY = m_YAxis.UseOffset(m_YAxis.Position, MTBCtrlContinual.UseOffsetReturn.Absolute);
 
                 // with parcentral
                 if (m_MicroscopeManager.HasParcentralCorrection && (m_MicroscopeManager.ParcentralCorrectionOnOff == MTBOnOff.On))
@@ -177,11 +177,11 @@ namespace ZENLELIO.MTB.MicControl
                 }
 
                 // The offset is applied back to the corrected value to get the stage target.
-                newX = m_XAxis.UseOffset(newX, MTBCtrlContinual.UseOffsetReturn.DontSetOffset);
-                newY = m_YAxis.UseOffset(newY, MTBCtrlContinual.UseOffsetReturn.DontSetOffset);
+                newX = m_XAxis.UseOffset(newX, MTBCtrlContinual.UseOffsetReturn.FromHardware);
+                newY = m_YAxis.UseOffset(newY, MTBCtrlContinual.UseOffsetReturn.FromHardware);
 
                 // move scanner stage to expected position
-                m_Scanner.SetStagePositionCmd(m_Scanner.StagePosition, newX, newY, MTBCmdSetModes.RetAfterExec, 2000, false);
+                m_Scanner.SetStagePositionCmd(m_Scanner.StagePosition, newX, newY, MTBCmdSetModes.Synchronous, 2000, false);
             }
 
             // move focus to restored position
@@ -189,7 +189,7 @@ namespace ZENLELIO.MTB.MicControl
             if (m_ScannerFocusPosToRestore == MTBLiveCellScannerFocusPosition.Plane && m_StageWasOnScanPosition && stageOnScanPos)
             {
                 // focus position correction
-                newFocusPos = m_Focus.UseOffset(m_FocusPosToRestore, MTBCtrlContinual.UseOffsetReturn.OffsetOnly);
+                newFocusPos = m_Focus.UseOffset(m_FocusPosToRestore, MTBCtrlContinual.UseOffsetReturn.Absolute);
 
                 // with parfocal
                 if (m_MicroscopeManager.HasParfocalCorrection && (m_MicroscopeManager.ParfocalCorrection == MTBOnOff.On))
@@ -202,7 +202,7 @@ namespace ZENLELIO.MTB.MicControl
 					}
 				}
 
-                newFocusPos = m_Focus.UseOffset(newFocusPos.Value, MTBCtrlContinual.UseOffsetReturn.DontSetOffset);
+                newFocusPos = m_Focus.UseOffset(newFocusPos.Value, MTBCtrlContinual.UseOffsetReturn.FromHardware);
             }
 
             // restore focus position
@@ -210,7 +210,7 @@ namespace ZENLELIO.MTB.MicControl
             {
                 // LiveImaging focus is left as it is; other focus modes are restored, with
                 // newFocusPos null unless on the Plane focus at a scan position.
-                m_Scanner.SetFocusPositionCmd(m_ScannerFocusPosToRestore, newFocusPos, MTBCmdSetModes.RetAfterExec, 30000);
+                m_Scanner.SetFocusPositionCmd(m_ScannerFocusPosToRestore, newFocusPos, MTBCmdSetModes.Synchronous, 30000);
             }
 
             // set new parfocal offset depending on silent mode

@@ -125,7 +125,7 @@ namespace ZENLELIO.MTB.MicControl
                                 cmdClass, cmdNr, cmdSubNr, PID, message);
 
             // Filter responses
-            if (msgType != CZCom_MessageType.CZCom_MT_Response
+            if (msgType != CZCom_MessageType.msgNormal
             ||  sourceAddr != (Int16) m_CanNodeAddress
             ||  cmdNr != 0x15)
                 return;

@@ -133,7 +133,7 @@ namespace ZENLELIO.MTB.MicControl
 
             // Non-short-circuit "|" evaluates all three tests, which is harmless here because none
             // has side effects.
-            if (msgType != CZCom_MessageType.CZCom_EXEC |
+            if (msgType != CZCom_MessageType.msgNormal |
                 sourceAddr != 0x19 |
                 cmdNr != 0xA0)
                 return;
@@ -147,8 +147,8 @@ namespace ZENLELIO.MTB.MicControl
 
                 // Raw controller values are converted with the calibration offset so the reported
                 // limits match the positions callers see.
-                lowerLimit = UseOffset(lowerLimit, UseOffsetReturn.Relative);
-                upperLimit = UseOffset(upperLimit, UseOffsetReturn.Relative);
+                lowerLimit = UseOffset(lowerLimit, UseOffsetReturn.FromHardware);
+                upperLimit = UseOffset(upperLimit, UseOffsetReturn.FromHardware);
 
                 // Subscribers are told before the fields change, so inside the handler
                 // m_LowerSWLimit and m_UpperSWLimit still hold the old values.
@@ -326,7 +326,7 @@ namespace ZENLELIO.MTB.MicControl
             {
                 // The stabiliser must be stopped before a focus move, or it would keep correcting
                 // Z against the commanded motion.
-                m_DefiniteFocus.StopCmd(MTBCmdSetModes.Absolute, 2000);
+                m_DefiniteFocus.StopCmd(MTBCmdSetModes.Synchronous, 2000);
             }
 
             return base.MoveCmd(speed);
@@ -339,7 +339,7 @@ namespace ZENLELIO.MTB.MicControl
             //
             if (m_DefiniteFocus != null)
             {
-                m_DefiniteFocus.StopCmd(MTBCmdSetModes.Absolute, 2000);
+                m_DefiniteFocus.StopCmd(MTBCmdSetModes.Synchronous, 2000);
             }
 
             return base.MoveCmdRaw(speed);
@@ -355,7 +355,7 @@ namespace ZENLELIO.MTB.MicControl
             //
             if (m_DefiniteFocus != null)
             {
-                m_DefiniteFocus.StopCmd(MTBCmdSetModes.Absolute, 2000);
+                m_DefiniteFocus.StopCmd(MTBCmdSetModes.Synchronous, 2000);
             }
 
             base.OnTargetPositionChanged(targetPosition);

@@ -16,6 +16,10 @@ namespace ZENLELIO.MTB.MicControl
         /// </summary>
         private static readonly log4net.ILog log = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
 
+        public MTBCtrlFocusStabilizerLiveCellScanner(MTBCtrlDevice device) : base(device)
+        {
+        }
+
         #region Protected members
 
         protected ZENLELIO.MTB.Api.MTBOpticalMaterial m_BottomMaterial;
@@ -36,7 +40,7 @@ namespace ZENLELIO.MTB.MicControl
         /// the cached field only after firing its change event, because the On...Changed methods
         /// compare against the old cached value to decide whether anything changed.
         /// </summary>
-        protected virtual void AnalyseMessage(CZCom_MessageType msgType, short destAddr, short sourceAddr, 
+        protected override void AnalyseMessage(CZCom_MessageType msgType, short destAddr, short sourceAddr, 
             short cmdClass, short cmdNr, short cmdSubNr, short PID, object message)
         {
             byte[] messageBytes = null;
@@ -51,7 +55,7 @@ namespace ZENLELIO.MTB.MicControl
                 return;
 
             if (!((((messageBytes[0] == m_CanID) || (messageBytes[0] == 0)) && // Diese Nachricht muss an unser Can-Device sein
-                ((MTBCtrlCanPortDevice)m_Device).CanNodeAddress == sourceAddr) && ((msgType == CZCom_MessageType.CZCOM_REPLY_MSG) && (cmdNr == 179))))
+                ((MTBCtrlCanPortDevice)m_Device).CanNodeAddress == sourceAddr) && ((msgType == CZCom_MessageType.msgNormal) && (cmdNr == 179))))
                 return;
 
             switch (cmdClass)
@@ -101,7 +105,7 @@ namespace ZENLELIO.MTB.MicControl
                 int scaledPos = focusPosition;
                 if (m_Focus != null)
                 {
-                    scaledPos = m_Focus.UseOffset(focusPosition, MTBCtrlContinual.UseOffsetReturn.scaledPosition);
+                    scaledPos = m_Focus.UseOffset(focusPosition, MTBCtrlContinual.UseOffsetReturn.FromHardware);
                 }
                 this.OnMTBStabilizingCycleFinished(result, signalQuality, scaledPos, exceptionCode);
                             m_SignalQuality = signalQuality;
@@ -194,7 +198,7 @@ namespace ZENLELIO.MTB.MicControl
                 // comparable positions.
                 if (m_Focus != null)
                 {
-                    lastAD = m_Focus.UseOffset(lastAD, MTBCtrlContinual.UseOffsetReturn.scaledPosition);
+                    lastAD = m_Focus.UseOffset(lastAD, MTBCtrlContinual.UseOffsetReturn.FromHardware);
                 }
                 // This also indexes byte 5 without a length check, so a find-focus reply needs at
                 // least 6 bytes.
@@ -238,7 +242,7 @@ namespace ZENLELIO.MTB.MicControl
                     // The component is marked idle and waiting callers are released last.
                     // DoSynchronous waiters therefore read m_Error and the completion offset only
                     // after they were written above.
-                    m_Device.UpdateComponentIsBusy(m_ID, BusyState.IDLE);
+                    m_Device.UpdateComponentIsBusy(m_ID, BusyState.Normal);
                     m_SettledEvent.Set();
                     }
                     break;
@@ -248,7 +252,7 @@ namespace ZENLELIO.MTB.MicControl
         /// <summary>
         /// Asynchronous bus callback; both callbacks use the same decoder.
         /// </summary>
-        protected virtual void OnCanMessageReceived(CZCom_MessageType msgType, short destAddr, short sourceAddr, short cmdClass, short cmdNr, short cmdSubNr, short PID, object message)
+        protected override void OnCanMessageReceived(CZCom_MessageType msgType, short destAddr, short sourceAddr, short cmdClass, short cmdNr, short cmdSubNr, short PID, object message)
         {
             AnalyseMessage(msgType, destAddr, sourceAddr, cmdClass, cmdNr, cmdSubNr, PID, message);
         }
@@ -256,7 +260,7 @@ namespace ZENLELIO.MTB.MicControl
         /// <summary>
         /// Synchronous bus callback; same decoding as the asynchronous path.
         /// </summary>
-        protected virtual void OnCanMessageReceivedSync(CZCom_MessageType msgType, short destAddr, short sourceAddr, short cmdClass, short cmdNr, short cmdSubNr, short PID, object message)
+        protected override void OnCanMessageReceivedSync(CZCom_MessageType msgType, short destAddr, short sourceAddr, short cmdClass, short cmdNr, short cmdSubNr, short PID, object message)
         {
             AnalyseMessage(msgType, destAddr, sourceAddr, cmdClass, cmdNr, cmdSubNr, PID, message);
         }
@@ -448,7 +452,7 @@ namespace ZENLELIO.MTB.MicControl
             bool demo = ((this.m_Status & 64) == 64);
 
             if (m_IsBusy != BusyState.RUNNONSTOP)
-                m_Device.UpdateComponentIsBusy(m_ID, moving || adjusting || demo ? BusyState.BUSY : BusyState.IDLE);
+                m_Device.UpdateComponentIsBusy(m_ID, moving || adjusting || demo ? BusyState.Busy : BusyState.Normal);
 
             // the error die the device transmits is for all sub-devices in this (or the other) stand
             // So the error message will every time pass this function
@@ -638,7 +642,7 @@ namespace ZENLELIO.MTB.MicControl
             catch (Exception exception)
             {
                 base.ConfigurationHasChanged = true;
-                throw new ZENLELIO.MTB.Api.MTBException(MTBResource.Instance.GetResString("errInitFromHW"), ZENLELIO.MTB.Api.MTBExceptionCode.DeviceIsNotReady, exception);
+                throw new ZENLELIO.MTB.Api.MTBException(MTBResource.Instance.GetResString("errInitFromHW"), ZENLELIO.MTB.Api.MTBExceptionCode.MTB_Err_InitFromHW, exception);
             }
             return true;
         }
@@ -729,7 +733,7 @@ namespace ZENLELIO.MTB.MicControl
         {
             // The limit is converted from scaled to non-scaled AD units for the device. The
             // trailing byte 1 is sent as given. m_Focus must not be null here.
-            byte[] pids = MTBTool.ConvertCan29Data(new object[] { (byte)this.m_CanID, m_Focus.UseOffset(offset, MTBCtrlContinual.UseOffsetReturn.nonScaledPosition), (byte)1 });
+            byte[] pids = MTBTool.ConvertCan29Data(new object[] { (byte)this.m_CanID, m_Focus.UseOffset(offset, MTBCtrlContinual.UseOffsetReturn.Absolute), (byte)1 });
             m_Device.UpdateComponentIsBusy(m_ID, BusyState.RUNNONSTOP);
             m_SettledEvent.Reset();
             if (!base.SendMessage((short)25, (short)179, (short)(this.m_IsLocked ? 143 : 15), pids))
@@ -1103,7 +1107,7 @@ namespace ZENLELIO.MTB.MicControl
                 }
                 else
                 {
-                    throw new ZENLELIO.MTB.Api.MTBException(MTBResource.Instance.GetResString("errAlreadyLocked"), ZENLELIO.MTB.Api.MTBExceptionCode.AlreadyLocked);
+                    throw new ZENLELIO.MTB.Api.MTBException(MTBResource.Instance.GetResString("errAlreadyLocked"), ZENLELIO.MTB.Api.MTBExceptionCode.DeviceAlreadyLocked);
                 }
             }
             if (!flag && (!base.MTBClientMgr.Contains(clientID)))

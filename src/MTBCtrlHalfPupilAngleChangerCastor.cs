@@ -5,7 +5,6 @@ using MTB.Tools;
 
 namespace ZENLELIO.MTB.MicControl
 {
-	using MTBCtrlMicControlCastor;
 
     // MTBCtrlHalfPupilAngleChanger
 

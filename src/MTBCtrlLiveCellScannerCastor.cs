@@ -975,7 +975,7 @@ namespace ZENLELIO.MTB.MicControl
         return;
       switch ( msgType )
       {
-        case CZCom_MessageType.CZCOM_MSGT_ANSWER:
+        case CZCom_MessageType.msgNormal:
           // Only answers and notifications from this node's own bus address are handled.
           if ( sourceAddr == ( short )( ( MTBCtrlCanPortDevice )this.Device ).CanNodeAddress &&
                 ( ( cmdNr == Cst_CmdNrAnswer ) || ( cmdNr == Cst_CmdNrNotification ) ) )
@@ -1333,7 +1333,7 @@ namespace ZENLELIO.MTB.MicControl
 
       // The lock command goes to the device only when the device is reachable and the request
       // comes from an external client.
-      if ( ( Accessibility & ( MTBCtrlDevice.StateValue.Controlable | MTBCtrlDevice.StateValue.Available ) ) != 0 && !fromMainCtrl )
+      if ( ( Accessibility & ( MTBComponentAccessibility.Controllable | MTBComponentAccessibility.Available ) ) != 0 && !fromMainCtrl )
       {
         byte[] dataIn = new byte[ 1 ] { 1 };
         object responseData;
@@ -1359,7 +1359,7 @@ namespace ZENLELIO.MTB.MicControl
       // A refused unlock returns before m_LockingChanging is reset, so the flag stays set.
       if ( !fromMainCtrl && !this.IsLockedForClient( clientID ) )
         return false;
-      if ( ( Accessibility & ( MTBCtrlDevice.StateValue.Controlable | MTBCtrlDevice.StateValue.Available ) ) != 0 && !fromMainCtrl )
+      if ( ( Accessibility & ( MTBComponentAccessibility.Controllable | MTBComponentAccessibility.Available ) ) != 0 && !fromMainCtrl )
       {
         byte[] dataIn = new byte[ 1 ] { 0 };
         object responseData;
@@ -1380,9 +1380,9 @@ namespace ZENLELIO.MTB.MicControl
     {
       get
       {
-        if ( ( Accessibility & ( MTBCtrlDevice.StateValue.Controlable | MTBCtrlDevice.StateValue.Available ) ) == 0 )
+        if ( ( Accessibility & ( MTBComponentAccessibility.Controllable | MTBComponentAccessibility.Available ) ) == 0 )
           throw new MTBException( MTBResource.Instance.GetResString( "errNotControllable" ), //"Not controllable!" ,
-                          MTBExceptionCode.NotControllable );
+                          MTBExceptionCode.DeviceIsNotControllable );
         // Without monitoring, no notifications update the cache, so the value is read from
         // hardware on each call.
         if ( !IsMonitoring )
@@ -1397,25 +1397,25 @@ namespace ZENLELIO.MTB.MicControl
 
     public virtual bool SetStagePosition( MTBLiveCellScannerStagePosition position, MTBCmdSetModes mode, int timeout )
     {
-      if ( ( Accessibility & ( MTBCtrlDevice.StateValue.Controlable | MTBCtrlDevice.StateValue.Available ) ) == 0 )
+      if ( ( Accessibility & ( MTBComponentAccessibility.Controllable | MTBComponentAccessibility.Available ) ) == 0 )
         throw new MTBException( MTBResource.Instance.GetResString( "errNotControllable" ), //"Not controllable!" ,
-                        MTBExceptionCode.NotControllable );
+                        MTBExceptionCode.DeviceIsNotControllable );
       return SetStagePositionCmd( position, null, null, mode, timeout, true );
     }
 
     public virtual bool SetStagePosition( MTBLiveCellScannerStagePosition position, MTBCmdSetModes mode )
     {
-      if ( ( Accessibility & ( MTBCtrlDevice.StateValue.Controlable | MTBCtrlDevice.StateValue.Available ) ) == 0 )
+      if ( ( Accessibility & ( MTBComponentAccessibility.Controllable | MTBComponentAccessibility.Available ) ) == 0 )
         throw new MTBException( MTBResource.Instance.GetResString( "errNotControllable" ), //"Not controllable!" ,
-                        MTBExceptionCode.NotControllable );
+                        MTBExceptionCode.DeviceIsNotControllable );
       return SetStagePositionCmd( position, null, null, mode, -1, true );
     }
 
     public virtual bool SetStagePosition( MTBLiveCellScannerStagePosition position, double xPosition, double yPosition, string unit, MTBCmdSetModes mode, int timeout )
     {
-      if ( ( Accessibility & ( MTBCtrlDevice.StateValue.Controlable | MTBCtrlDevice.StateValue.Available ) ) == 0 )
+      if ( ( Accessibility & ( MTBComponentAccessibility.Controllable | MTBComponentAccessibility.Available ) ) == 0 )
         throw new MTBException( MTBResource.Instance.GetResString( "errNotControllable" ), //"Not controllable!" ,
-                        MTBExceptionCode.NotControllable );
+                        MTBExceptionCode.DeviceIsNotControllable );
 
       // The unit must be a key of the axis position scales; it converts to hardware counts.
       int xpos = m_Stage.XAxis.PositionScales[ unit ].GetADValue( xPosition );
@@ -1425,9 +1425,9 @@ namespace ZENLELIO.MTB.MicControl
 
     public virtual bool SetStagePosition( MTBLiveCellScannerStagePosition position, double xPosition, double yPosition, string unit, MTBCmdSetModes mode )
     {
-      if ( ( Accessibility & ( MTBCtrlDevice.StateValue.Controlable | MTBCtrlDevice.StateValue.Available ) ) == 0 )
+      if ( ( Accessibility & ( MTBComponentAccessibility.Controllable | MTBComponentAccessibility.Available ) ) == 0 )
         throw new MTBException( MTBResource.Instance.GetResString( "errNotControllable" ), //"Not controllable!" ,
-                        MTBExceptionCode.NotControllable );
+                        MTBExceptionCode.DeviceIsNotControllable );
 
       int xpos = m_Stage.XAxis.PositionScales[ unit ].GetADValue( xPosition );
       int ypos = m_Stage.YAxis.PositionScales[ unit ].GetADValue( yPosition );
@@ -1442,9 +1442,9 @@ namespace ZENLELIO.MTB.MicControl
 
     public bool SetSystemWorkingState( MTBLiveCellScannerSystemWorkingState workingState )
     {
-      if ( ( Accessibility & ( MTBCtrlDevice.StateValue.Controlable | MTBCtrlDevice.StateValue.Available ) ) == 0 )
+      if ( ( Accessibility & ( MTBComponentAccessibility.Controllable | MTBComponentAccessibility.Available ) ) == 0 )
         throw new MTBException( MTBResource.Instance.GetResString( "errNotControllable" ), //"Not controllable!" ,
-                        MTBExceptionCode.NotControllable );
+                        MTBExceptionCode.DeviceIsNotControllable );
       return SetSystemWorkingStateCmd( workingState );
     }
 
@@ -1452,9 +1452,9 @@ namespace ZENLELIO.MTB.MicControl
     {
       get
       {
-        if ( ( Accessibility & ( MTBCtrlDevice.StateValue.Controlable | MTBCtrlDevice.StateValue.Available ) ) == 0 )
+        if ( ( Accessibility & ( MTBComponentAccessibility.Controllable | MTBComponentAccessibility.Available ) ) == 0 )
           throw new MTBException( MTBResource.Instance.GetResString( "errNotControllable" ), //"Not controllable!" ,
-                          MTBExceptionCode.NotControllable );
+                          MTBExceptionCode.DeviceIsNotControllable );
         if ( !IsMonitoring )
         {
           MTBLiveCellScannerSystemWorkingState workingState = ReadSystemWorkingState();
@@ -1477,9 +1477,9 @@ namespace ZENLELIO.MTB.MicControl
     {
       get
       {
-        if ( ( Accessibility & ( MTBCtrlDevice.StateValue.Controlable | MTBCtrlDevice.StateValue.Available ) ) == 0 )
+        if ( ( Accessibility & ( MTBComponentAccessibility.Controllable | MTBComponentAccessibility.Available ) ) == 0 )
           throw new MTBException( MTBResource.Instance.GetResString( "errNotControllable" ), //"Not controllable!" ,
-                          MTBExceptionCode.NotControllable );
+                          MTBExceptionCode.DeviceIsNotControllable );
         if ( !IsMonitoring )
           UpdateFocusPosition( ReadFocusPosition() );
         return m_FocusPosition;
@@ -1488,17 +1488,17 @@ namespace ZENLELIO.MTB.MicControl
 
     public bool SetFocusPosition( MTBLiveCellScannerFocusPosition position, MTBCmdSetModes mode, int timeout )
     {
-      if ( ( Accessibility & ( MTBCtrlDevice.StateValue.Controlable | MTBCtrlDevice.StateValue.Available ) ) == 0 )
+      if ( ( Accessibility & ( MTBComponentAccessibility.Controllable | MTBComponentAccessibility.Available ) ) == 0 )
         throw new MTBException( MTBResource.Instance.GetResString( "errNotControllable" ), //"Not controllable!" ,
-                        MTBExceptionCode.NotControllable );
+                        MTBExceptionCode.DeviceIsNotControllable );
       return SetFocusPositionCmd( position, null, mode, timeout );
     }
 
     public bool SetFocusPosition( MTBLiveCellScannerFocusPosition position, MTBCmdSetModes mode )
     {
-      if ( ( Accessibility & ( MTBCtrlDevice.StateValue.Controlable | MTBCtrlDevice.StateValue.Available ) ) == 0 )
+      if ( ( Accessibility & ( MTBComponentAccessibility.Controllable | MTBComponentAccessibility.Available ) ) == 0 )
         throw new MTBException( MTBResource.Instance.GetResString( "errNotControllable" ), //"Not controllable!" ,
-                        MTBExceptionCode.NotControllable );
+                        MTBExceptionCode.DeviceIsNotControllable );
       return SetFocusPositionCmd( position, null, mode, -1 );
     }
 
@@ -1508,9 +1508,9 @@ namespace ZENLELIO.MTB.MicControl
 
     public double[] GetMaximumFocusPositions()
     {
-      if ( ( Accessibility & ( MTBCtrlDevice.StateValue.Controlable | MTBCtrlDevice.StateValue.Available ) ) == 0 )
+      if ( ( Accessibility & ( MTBComponentAccessibility.Controllable | MTBComponentAccessibility.Available ) ) == 0 )
         throw new MTBException( MTBResource.Instance.GetResString( "errNotControllable" ), //"Not controllable!" ,
-                        MTBExceptionCode.NotControllable );
+                        MTBExceptionCode.DeviceIsNotControllable );
 
       if ( !IsMonitoring )
         UpdateMaximumFocusPositions( ReadMaximumFocusPositions() );
@@ -1528,9 +1528,9 @@ namespace ZENLELIO.MTB.MicControl
 
     public bool SetMaximumFocusPositions( double[] maximumFocusPositions, MTBCmdSetModes mode, int timeout )
     {
-      if ( ( Accessibility & ( MTBCtrlDevice.StateValue.Controlable | MTBCtrlDevice.StateValue.Available ) ) == 0 )
+      if ( ( Accessibility & ( MTBComponentAccessibility.Controllable | MTBComponentAccessibility.Available ) ) == 0 )
         throw new MTBException( MTBResource.Instance.GetResString( "errNotControllable" ), //"Not controllable!" ,
-                        MTBExceptionCode.NotControllable );
+                        MTBExceptionCode.DeviceIsNotControllable );
 
       int[] val = new int[ 4 ];
       for ( int i = 0; i < 4; i++ )
@@ -1557,9 +1557,9 @@ namespace ZENLELIO.MTB.MicControl
     {
       get
       {
-        if ( ( Accessibility & ( MTBCtrlDevice.StateValue.Controlable | MTBCtrlDevice.StateValue.Available ) ) == 0 )
+        if ( ( Accessibility & ( MTBComponentAccessibility.Controllable | MTBComponentAccessibility.Available ) ) == 0 )
           throw new MTBException( MTBResource.Instance.GetResString( "errNotControllable" ), //"Not controllable!" ,
-                          MTBExceptionCode.NotControllable );
+                          MTBExceptionCode.DeviceIsNotControllable );
         if ( !IsMonitoring )
         {
           MTBLiveCellScannerHardwareSwitches hwSwitches = ReadHardwareSwitches();
@@ -1577,9 +1577,9 @@ namespace ZENLELIO.MTB.MicControl
     /// </summary>
     public void GetStageSoftwareLimits( out MTBSoftwareLimitShape mode, out double[] lowerSWLimitX, out double[] lowerSWLimitY, out double[] upperSWLimitX, out double[] upperSWLimitY )
     {
-      if ( ( Accessibility & ( MTBCtrlDevice.StateValue.Controlable | MTBCtrlDevice.StateValue.Available ) ) == 0 )
+      if ( ( Accessibility & ( MTBComponentAccessibility.Controllable | MTBComponentAccessibility.Available ) ) == 0 )
         throw new MTBException( MTBResource.Instance.GetResString( "errNotControllable" ), //"Not controllable!" ,
-                        MTBExceptionCode.NotControllable );
+                        MTBExceptionCode.DeviceIsNotControllable );
 
       if ( !IsMonitoring )
       {

@@ -146,8 +146,8 @@ namespace ZENLELIO.MTB.MicControl
         {
             // Reading is allowed when the changer is either ReadOnly or Accessible; throws
             // NotControllable only when neither flag is set.
-            if ((m_Changer.Accessibility & (MTBComponentAccessibility.ReadOnly | MTBComponentAccessibility.Accessible)) == 0)
-				throw new MTBException(MTBResource.Instance.GetResString("errNotControllable"), MTBExceptionCode.NotControllable);
+            if ((m_Changer.Accessibility & (MTBComponentAccessibility.ReadOnly | MTBComponentAccessibility.Available)) == 0)
+				throw new MTBException(MTBResource.Instance.GetResString("errNotControllable"), MTBExceptionCode.DeviceIsNotControllable);
             // When the changer is monitoring, m_WorkingState is kept current by
             // UpdateWorkingState, so the hardware is only polled otherwise.
             if (!m_Changer.IsMonitoring)
@@ -165,8 +165,8 @@ namespace ZENLELIO.MTB.MicControl
         public bool SetWorkingState(MTBSlideScannerTrayWorkingState state)
         {
             // The same ReadOnly-or-Accessible check as GetWorkingState guards this write command.
-            if ((m_Changer.Accessibility & (MTBComponentAccessibility.ReadOnly | MTBComponentAccessibility.Accessible)) == 0)
-				throw new MTBException(MTBResource.Instance.GetResString("errNotControllable"), MTBExceptionCode.NotControllable);
+            if ((m_Changer.Accessibility & (MTBComponentAccessibility.ReadOnly | MTBComponentAccessibility.Available)) == 0)
+				throw new MTBException(MTBResource.Instance.GetResString("errNotControllable"), MTBExceptionCode.DeviceIsNotControllable);
             return ((MTBCtrlTrayChangerCastor)m_Changer).SetWorkingStateCmd(state);
         }
 

@@ -107,7 +107,7 @@ namespace ZENLELIO.MTB.MicControl
             {
                 // This call is synchronous with a 5000 ms timeout, so resume blocks until the
                 // stage reaches AfterLoad.
-                this.m_LiveCellScanner.SetStagePositionCmd(MTBLiveCellScannerStagePosition.AfterLoad, null, null, MTBCmdSetModes.Synchron, 5000, true);
+                this.m_LiveCellScanner.SetStagePositionCmd(MTBLiveCellScannerStagePosition.AfterLoad, null, null, MTBCmdSetModes.Synchronous, 5000, true);
             }
         }
     }

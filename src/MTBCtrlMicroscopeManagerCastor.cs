@@ -108,7 +108,7 @@ namespace ZENLELIO.MTB.MicControl
             : base(device)
         {
             // Virtual key execution allows only the synchronous command mode.
-            m_AvailableCmdSetModes["EXECUTEVIRTUALKEY"] = MTBCmdSetModes.SYNCHRONOUS;
+            m_AvailableCmdSetModes["EXECUTEVIRTUALKEY"] = MTBCmdSetModes.Synchronous;
 
             m_KeyCount = m_Keys.Count;
             m_HasLabeling = true;
@@ -141,7 +141,7 @@ namespace ZENLELIO.MTB.MicControl
                 return;
             }
 
-            m_Device.UpdateComponentIsBusy(m_ID, BusyState.Free);
+            m_Device.UpdateComponentIsBusy(m_ID, BusyState.Normal);
             m_SettledEvent.Set();
         }
         /// <summary>
@@ -158,7 +158,7 @@ namespace ZENLELIO.MTB.MicControl
 
             // Only info messages that come from this device's own CAN node are handled. Everything
             // else is ignored here and is not forwarded to the sub-components below.
-            if ((msgType != CZCom_MessageType.czComMessageType_Info)
+            if ((msgType != CZCom_MessageType.msgNormal)
               || (sourceAddr != ((MTBCtrlCanPortDevice)m_Device).CanNodeAddress)) return;
 
             // Only command numbers 0x15 and 0xA0 go on to the class dispatch and to the
@@ -418,7 +418,7 @@ namespace ZENLELIO.MTB.MicControl
             if (!SendMessage(25, 160, 84, procID, data))
             {
                 ((MTBCtrlCanPortDevice)m_Device).CanProcIDs.ReleaseID(procID);
-                m_Device.UpdateComponentIsBusy(m_ID, BusyState.Free);
+                m_Device.UpdateComponentIsBusy(m_ID, BusyState.Normal);
                 return false;
             }
             if (!DoSynchronous(mode, timeout)) return false;

@@ -178,7 +178,7 @@ namespace ZENLELIO.MTB.MicControl
             // regulating Z while the optics change.
             if (m_DefiniteFocus != null)
             {
-                m_DefiniteFocus.StopCmd(MTBCmdSetModes.Asynchronously, 2000);
+                m_DefiniteFocus.StopCmd(MTBCmdSetModes.Synchronous, 2000);
             }
 
             base.SetPositionCmd(position, mode, timeout);
@@ -215,7 +215,7 @@ namespace ZENLELIO.MTB.MicControl
             if (msgBytes == null || msgBytes.Length == 0)
                 return;
 
-            if (msgType == CZCom_MessageType.czmtBroadcast)
+            if (msgType == CZCom_MessageType.msgNormal)
             {
                 // Only broadcasts from node 25 or from this device's own node are handled;
                 // everything else is dropped before reaching the base class.
@@ -360,7 +360,7 @@ namespace ZENLELIO.MTB.MicControl
             catch (Exception ex)
             {
                 throw new MTBException(MTBResource.Instance.GetResString("errInitFromHW"),
-                    MTBExceptionCode.HardwareInit, ex);
+                    MTBExceptionCode.MTB_Err_InitFromHW, ex);
             }
             return true;
         }
@@ -391,7 +391,7 @@ namespace ZENLELIO.MTB.MicControl
                 return false;
 
             object[] param = new object[] { position, mode, timeout };
-            if ((mode & MTBCmdSetModes.Asynchronously) == MTBCmdSetModes.Asynchronously)
+            if ((mode & MTBCmdSetModes.Synchronous) == MTBCmdSetModes.Synchronous)
             {
                 //Call Async
                 SetPositionCmdAsync(param);
@@ -497,7 +497,7 @@ namespace ZENLELIO.MTB.MicControl
             if (m_ScannerFocusPosToRestore != MTBLiveCellScannerFocusPosition.Scanning)
             {
                 m_Focus.WaitReady(2000);
-                m_Scanner.SetFocusPositionCmd(MTBLiveCellScannerFocusPosition.Scanning, null, MTBCmdSetModes.Asynchronously, 30000);
+                m_Scanner.SetFocusPositionCmd(MTBLiveCellScannerFocusPosition.Scanning, null, MTBCmdSetModes.Synchronous, 30000);
             }
         }
 
@@ -553,7 +553,7 @@ namespace ZENLELIO.MTB.MicControl
                 return;
             }
 
-            if ((IsBusyState & MTBCtrlBusyState.MicroscopeBusy) != MTBCtrlBusyState.MicroscopeBusy)
+            if ((IsBusyState & BusyState.Busy) != BusyState.Busy)
                 return;
 
             // When another client requested the move, that client owns the follow-up corrections.
@@ -635,9 +635,9 @@ namespace ZENLELIO.MTB.MicControl
                     xPos += parfocalParcentralValues[valuesKeyActPos][1] - parfocalParcentralValues[valuesKeyLastPos][1];
                     yPos += parfocalParcentralValues[valuesKeyActPos][2] - parfocalParcentralValues[valuesKeyLastPos][2];
                 }
-                xPos = m_XAxis.UseOffset(xPos, MTBCtrlContinual.UseOffsetReturn.Relative);
-                yPos = m_YAxis.UseOffset(yPos, MTBCtrlContinual.UseOffsetReturn.Relative);
-                m_Scanner.SetStagePositionCmd(m_Scanner.StagePosition, xPos, yPos, MTBCmdSetModes.Asynchronously, 10000, false);
+                xPos = m_XAxis.UseOffset(xPos, MTBCtrlContinual.UseOffsetReturn.FromHardware);
+                yPos = m_YAxis.UseOffset(yPos, MTBCtrlContinual.UseOffsetReturn.FromHardware);
+                m_Scanner.SetStagePositionCmd(m_Scanner.StagePosition, xPos, yPos, MTBCmdSetModes.Synchronous, 10000, false);
             }
 
             //Restore scanner focus position if scanner was nor moved and stage was on a scanning position
@@ -653,7 +653,7 @@ namespace ZENLELIO.MTB.MicControl
                 {
                     adaptedLastReferencedZPosition = adaptedLastReferencedZPosition + (parfocalParcentralValues[valuesKeyActPos][0] - parfocalParcentralValues[valuesKeyLastPos][0]);
                 }
-                adaptedLastReferencedZPosition = m_Focus.UseOffset(adaptedLastReferencedZPosition.Value, MTBCtrlContinual.UseOffsetReturn.Relative);
+                adaptedLastReferencedZPosition = m_Focus.UseOffset(adaptedLastReferencedZPosition.Value, MTBCtrlContinual.UseOffsetReturn.FromHardware);
             }
             if (m_ScannerFocusPosToRestore != MTBLiveCellScannerFocusPosition.Scanning)
             {
@@ -664,7 +664,7 @@ namespace ZENLELIO.MTB.MicControl
                     if (!m_CompletionWaitEvent.WaitOne(10000))
                         log.WarnFormat("Timeout on waiting for restored focus position for {0}", ID);
                 }
-                m_Scanner.SetFocusPositionCmd(m_ScannerFocusPosToRestore, adaptedLastReferencedZPosition, MTBCmdSetModes.Asynchronously, 120000);
+                m_Scanner.SetFocusPositionCmd(m_ScannerFocusPosToRestore, adaptedLastReferencedZPosition, MTBCmdSetModes.Synchronous, 120000);
             }
 
 

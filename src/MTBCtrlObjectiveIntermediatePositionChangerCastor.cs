@@ -5,7 +5,6 @@ using MTB.Tools;
 
 namespace ZENLELIO.MTB.MicControl
 {
-	using MTBCtrlMicControlCastor;
 
 	// Implementation of changer for objective and intermediate/tubelens positions (0,2,4,5)
 

@@ -75,7 +75,7 @@ namespace ZENLELIO.MTB.MicControl
             // The base class only receives non-empty byte-array messages.
             base.AnalyseMessage(msgType, destAddr, sourceAddr, cmdClass, cmdNr, cmdSubNr, PID, message);
 
-            if (msgType != CZCom_MessageType.CZCom_EXEC |
+            if (msgType != CZCom_MessageType.msgNormal |
                 sourceAddr != 0x19 |
                 cmdNr != 0xA0)
                 return;
@@ -93,8 +93,8 @@ namespace ZENLELIO.MTB.MicControl
                     lowerLimit = MTBTool.ConvertCan29Long(msg, 0);
                     upperLimit = MTBTool.ConvertCan29Long(msg, 4);
 
-                    lowerLimit = UseOffset(lowerLimit, UseOffsetReturn.Relative);
-                    upperLimit = UseOffset(upperLimit, UseOffsetReturn.Relative);
+                    lowerLimit = UseOffset(lowerLimit, UseOffsetReturn.FromHardware);
+                    upperLimit = UseOffset(upperLimit, UseOffsetReturn.FromHardware);
 
                     // Listeners are notified before the fields are updated.
                     OnSWLimitChanged(false, lowerLimit);
@@ -108,8 +108,8 @@ namespace ZENLELIO.MTB.MicControl
                     lowerLimit = MTBTool.ConvertCan29Long(msg, 8);
                     upperLimit = MTBTool.ConvertCan29Long(msg, 12);
 
-                    lowerLimit = UseOffset(lowerLimit, UseOffsetReturn.Relative);
-                    upperLimit = UseOffset(upperLimit, UseOffsetReturn.Relative);
+                    lowerLimit = UseOffset(lowerLimit, UseOffsetReturn.FromHardware);
+                    upperLimit = UseOffset(upperLimit, UseOffsetReturn.FromHardware);
 
                     OnSWLimitChanged(false, lowerLimit);
                     OnSWLimitChanged(true, upperLimit);
@@ -166,7 +166,7 @@ namespace ZENLELIO.MTB.MicControl
                 limit = MTBTool.ConvertCan29Long((byte[])pPIBuf, upper ? 12 : 8);
             }
 
-            limit = UseOffset(limit, UseOffsetReturn.Relative);
+            limit = UseOffset(limit, UseOffsetReturn.FromHardware);
             return limit;
 
 

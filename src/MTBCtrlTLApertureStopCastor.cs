@@ -146,7 +146,7 @@ namespace ZENLELIO.MTB.MicControl
                     return false;
                 }
 
-                successfull = this.SetPositionCmd(goalPos, MTBCmdSetModes.Asynchron, -1);
+                successfull = this.SetPositionCmd(goalPos, MTBCmdSetModes.Asynchronous, -1);
             }
 
             return successfull;

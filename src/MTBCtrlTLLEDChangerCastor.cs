@@ -4,7 +4,6 @@ using MTB.Tools;
 
 namespace ZENLELIO.MTB.MicControl
 {
-	using MTBCtrlMicControlCastor;
 
     // MTBCtrlTLLEDChanger
 

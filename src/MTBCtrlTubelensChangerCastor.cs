@@ -7,7 +7,6 @@ using MTB.Tools;
 
 namespace ZENLELIO.MTB.MicControl
 {
-	using MTBCtrlMicControlCastor;
 
     // MTBCtrlTubelensChanger
 
@@ -328,7 +327,7 @@ namespace ZENLELIO.MTB.MicControl
 			}
 
 			// ignore events that occur asynchronous late
-		    if((this.IsBusyState & MTBComponentBusyStates.FollowupDataQueries) != MTBComponentBusyStates.FollowupDataQueries)
+		    if((this.IsBusyState & BusyState.Busy) != BusyState.Busy)
 		        return;
 
 			// Don't call auto actions if told not to
@@ -391,11 +390,11 @@ namespace ZENLELIO.MTB.MicControl
 				// Positions are converted to screen coordinates, shifted by the difference of the
 				// parcentral corrections, then converted back to absolute values. For example,
 				// corrections x = 10 before and 25 after move the stage by +15.
-				int xPos = m_XAxis.UseOffset(m_XAxis.Position, MTBCtrlContinual.UseOffsetReturn.Onscreen);
-				int yPos = m_YAxis.UseOffset(m_YAxis.Position, MTBCtrlContinual.UseOffsetReturn.Onscreen);
+				int xPos = m_XAxis.UseOffset(m_XAxis.Position, MTBCtrlContinual.UseOffsetReturn.FromHardware);
+				int yPos = m_YAxis.UseOffset(m_YAxis.Position, MTBCtrlContinual.UseOffsetReturn.FromHardware);
 
 				if (m_MicroscopeManager.HasParcentralCorrection && 
-					m_MicroscopeManager.ParcentralCorrectionOnOff == MTBOnOff.OnWithCorrection &&
+					m_MicroscopeManager.ParcentralCorrectionOnOff == MTBOnOff.On &&
 					correctionData != null && oldPos != null && newPos != null)
 				{
 					// calculate x and y to move to with correction for parcentral
@@ -419,9 +418,9 @@ namespace ZENLELIO.MTB.MicControl
 			{
 				// The focus is restored only for the camera-port focus position and only when the
 				// stage stayed on its scan position. Otherwise focusOffset stays null.
-				focusOffset = m_Focus.UseOffset(m_FocusPosToRestore, MTBCtrlContinual.UseOffsetReturn.Onscreen);
+				focusOffset = m_Focus.UseOffset(m_FocusPosToRestore, MTBCtrlContinual.UseOffsetReturn.FromHardware);
 				if (m_MicroscopeManager.HasParfocalCorrection &&
-					m_MicroscopeManager.ParfocalCorrection == MTBOnOff.OnWithCorrection &&
+					m_MicroscopeManager.ParfocalCorrection == MTBOnOff.On &&
 					correctionData != null && oldPos != null && newPos != null)
 				{
 					// calculate offset to move to with correction for parfocal
@@ -441,9 +440,9 @@ namespace ZENLELIO.MTB.MicControl
 
 			// now handle focus correction offset
 			if (m_MicroscopeManager.HasParfocalCorrection
-				&& m_MicroscopeManager.ParfocalCorrection == MTBOnOff.OnWithCorrection
+				&& m_MicroscopeManager.ParfocalCorrection == MTBOnOff.On
 				&& m_MicroscopeManager.HasParfocalCorrectionSilentMode
-				&& m_MicroscopeManager.ParfocalCorrectionSilentModeOnOff == MTBOnOff.OnWithCorrection
+				&& m_MicroscopeManager.ParfocalCorrectionSilentModeOnOff == MTBOnOff.On
 				&& correctionData != null && oldPos != null && newPos != null)
 			{
 				// set new offset.
@@ -454,9 +453,9 @@ namespace ZENLELIO.MTB.MicControl
 
 			// now handle parcentral corrections
 			if (m_MicroscopeManager.HasParcentralCorrection &&
-				m_MicroscopeManager.ParcentralCorrectionOnOff == MTBOnOff.OnWithCorrection
+				m_MicroscopeManager.ParcentralCorrectionOnOff == MTBOnOff.On
 				&& m_MicroscopeManager.HasParcentralCorrectionSilentMode
-				&& m_MicroscopeManager.ParcentralCorrectionSilentModeOnOff == MTBOnOff.OnWithCorrection
+				&& m_MicroscopeManager.ParcentralCorrectionSilentModeOnOff == MTBOnOff.On
 				&& correctionData != null && oldPos != null && newPos != null)
 			{
 				// set new offset.                       

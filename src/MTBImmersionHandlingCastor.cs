@@ -74,7 +74,7 @@ namespace ZENLELIO.MTB.MicControl
             }
 
             // Only events coming from the own stand are of interest
-            if (msgType != CZCom_MessageType.CZCom_MsgEvent || sourceAddr != (short)((MTBCtrlCanPortDevice)this.m_OwnerMicroscopeManager.Device).CanNodeAddress)
+            if (msgType != CZCom_MessageType.msgNormal || sourceAddr != (short)((MTBCtrlCanPortDevice)this.m_OwnerMicroscopeManager.Device).CanNodeAddress)
             {
                 return;
             }
@@ -183,7 +183,7 @@ namespace ZENLELIO.MTB.MicControl
         {
             // This clears the Initializing busy state set by the create and remove commands, then
             // wakes any waiting caller.
-            this.m_OwnerMicroscopeManager.Device.UpdateComponentIsBusy(this.m_OwnerMicroscopeManager.ID, BusyState.Idle);
+            this.m_OwnerMicroscopeManager.Device.UpdateComponentIsBusy(this.m_OwnerMicroscopeManager.ID, BusyState.Normal);
             this.m_CompletionEvent.Set();
         }
 
@@ -227,7 +227,7 @@ namespace ZENLELIO.MTB.MicControl
             {
                 // The focus stabilizer is stopped synchronously, within 2000 ms, before the fluid
                 // changes.
-                this.m_DefiniteFocus.StopCmd(MTBCmdSetModes.Synchron, 2000);
+                this.m_DefiniteFocus.StopCmd(MTBCmdSetModes.Synchronous, 2000);
             }
 
             // Define this call for synchronizing
@@ -241,11 +241,11 @@ namespace ZENLELIO.MTB.MicControl
             if (!this.m_OwnerMicroscopeManager.SendMessage((short)25, (short)160, (short)89, pid, preData))
             {
                 ((MTBCtrlCanPortDevice)this.m_OwnerMicroscopeManager.Device).CanProcIDs.ReleaseID(pid);
-                this.m_OwnerMicroscopeManager.Device.UpdateComponentIsBusy(this.m_OwnerMicroscopeManager.ID, BusyState.Idle);
+                this.m_OwnerMicroscopeManager.Device.UpdateComponentIsBusy(this.m_OwnerMicroscopeManager.ID, BusyState.Normal);
                 return false;
             }
 
-            if ((mode & MTBCmdSetModes.Synchron) == MTBCmdSetModes.Synchron)
+            if ((mode & MTBCmdSetModes.Synchronous) == MTBCmdSetModes.Synchronous)
             {
                 if (!this.m_CompletionEvent.WaitOne(240000, false))
                 {
@@ -276,7 +276,7 @@ namespace ZENLELIO.MTB.MicControl
             // Turn off the autofocus
             if (this.m_DefiniteFocus != null)
             {
-                this.m_DefiniteFocus.StopCmd(MTBCmdSetModes.Synchron, 2000);
+                this.m_DefiniteFocus.StopCmd(MTBCmdSetModes.Synchronous, 2000);
             }
 
             // Define this call for synchronizing
@@ -287,11 +287,11 @@ namespace ZENLELIO.MTB.MicControl
             if (!this.m_OwnerMicroscopeManager.SendMessage((short)25, (short)160, (short)89, pid, preData))
             {
                 ((MTBCtrlCanPortDevice)this.m_OwnerMicroscopeManager.Device).CanProcIDs.ReleaseID(pid);
-                this.m_OwnerMicroscopeManager.Device.UpdateComponentIsBusy(this.m_OwnerMicroscopeManager.ID, BusyState.Idle);
+                this.m_OwnerMicroscopeManager.Device.UpdateComponentIsBusy(this.m_OwnerMicroscopeManager.ID, BusyState.Normal);
                 return false;
             }
 
-            if ((mode & MTBCmdSetModes.Synchron) == MTBCmdSetModes.Synchron)
+            if ((mode & MTBCmdSetModes.Synchronous) == MTBCmdSetModes.Synchronous)
             {
                 if (!this.m_CompletionEvent.WaitOne(20000, false))
                 {

@@ -78,7 +78,7 @@ namespace ZENLELIO.MTB.MicControl
                 return;
 
             // Only get-replies coming from this stand's own CAN node are handled.
-            if ((msgType != CZCom_MessageType.GetReply) || (sourceAddr != ((MTBCtrlCanPortDevice)m_OwnerMicroscopeManager.Device).CanNodeAddress))
+            if ((msgType != CZCom_MessageType.msgNormal) || (sourceAddr != ((MTBCtrlCanPortDevice)m_OwnerMicroscopeManager.Device).CanNodeAddress))
                 return;
             if ((cmdNr != (short)Command.SingleParam) && (cmdNr != (short)Command.State))
                 return;
@@ -93,7 +93,7 @@ namespace ZENLELIO.MTB.MicControl
 
             // Payload starts with a ushort subclass, then a type byte that selects the value or
             // switch, then one more byte.
-            object[] data = MTBTool.MTBTool.ConvertCan29Data(msg, new Type[] { typeof(ushort), typeof(byte), typeof(byte) });
+            object[] data = MTBTool.ConvertCan29Data(msg, new Type[] { typeof(ushort), typeof(byte), typeof(byte) });
             ushort subCmdClass = (ushort)data[0];
             byte cmdType = (byte)data[1];
             if (subCmdClass != (ushort)SubCommandClass.MicMngt)
@@ -140,7 +140,7 @@ namespace ZENLELIO.MTB.MicControl
                     // cmdType hat den Wert der Unterkommandonummer
                     if ((cmdType >= (byte)SubCmd.P_O1_1) && (cmdType <= (byte)SubCmd.P_O4_3))
                     {
-                        Int32 pc = Convert.ToInt32(MTBTool.MTBTool.ConvertCan29Long(msg, offset));
+                        Int32 pc = Convert.ToInt32(MTBTool.ConvertCan29Long(msg, offset));
                         // Old stands have a two-dimensional layout of four per group. Example:
                         // offset 6 gives tl 3 and obj 2.
                         Int32 actualIndex = (int)cmdType - (int)SubCmd.P_O1_1;
@@ -164,7 +164,7 @@ namespace ZENLELIO.MTB.MicControl
                     // cmdType hat den Wert der Unterkommandonummer
                     if ((cmdType >= (byte)SubCmd.C_X_O1_1) && (cmdType <= (byte)SubCmd.C_X_O4_3))
                     {
-                        Int32 pc = Convert.ToInt32(MTBTool.MTBTool.ConvertCan29Long(msg, offset));
+                        Int32 pc = Convert.ToInt32(MTBTool.ConvertCan29Long(msg, offset));
                         Int32 actualIndex = (int)cmdType - (int)SubCmd.C_X_O1_1;
                         Int32 numberOfTL = 4;
                         Int32 tlPosition = actualIndex % numberOfTL + 1;
@@ -182,7 +182,7 @@ namespace ZENLELIO.MTB.MicControl
                     // cmdType hat den Wert der Unterkommandonummer
                     if ((cmdType >= (byte)SubCmd.C_Y_O1_1) && (cmdType <= (byte)SubCmd.C_Y_O4_3))
                     {
-                        Int32 pc = Convert.ToInt32(MTBTool.MTBTool.ConvertCan29Long(msg, offset));
+                        Int32 pc = Convert.ToInt32(MTBTool.ConvertCan29Long(msg, offset));
                         Int32 actualIndex = (int)cmdType - (int)SubCmd.C_Y_O1_1;
                         Int32 numberOfTL = 4;
                         Int32 tlPosition = actualIndex % numberOfTL + 1;
@@ -203,7 +203,7 @@ namespace ZENLELIO.MTB.MicControl
                     #region "Parfocal values"
                     if ((cmdType >= ParfocalFirstIndexCamPort) && (cmdType <= ParfocalLastIndexCamPort))
                     {
-                        Int32 pc = Convert.ToInt32(MTBTool.MTBTool.ConvertCan29Long(msg, offset));
+                        Int32 pc = Convert.ToInt32(MTBTool.ConvertCan29Long(msg, offset));
                         // Decoding here treats the fastest-varying part as tube lens and the next
                         // as port (stride 4, modulo 3), the inverse of a different order than the
                         // index built in ReadValues. Example: 181 - 160 = 21 gives tl 2, cp 3, obj
@@ -234,7 +234,7 @@ namespace ZENLELIO.MTB.MicControl
                     // cmdType hat den Wert der Unterkommandonummer
                     if ((cmdType >= ParcentralXFirstIndexCamPort) && (cmdType <= ParcentralXLastIndexCamPort))
                     {
-                        Int32 pc = Convert.ToInt32(MTBTool.MTBTool.ConvertCan29Long(msg, offset));
+                        Int32 pc = Convert.ToInt32(MTBTool.ConvertCan29Long(msg, offset));
                         Int32 actualIndex = (int)cmdType - (int)ParcentralXFirstIndexCamPort;
                         Int32 numberOfTL = 4;
                         Int32 numberOfCP = 3;
@@ -256,7 +256,7 @@ namespace ZENLELIO.MTB.MicControl
                     // cmdType hat den Wert der Unterkommandonummer
                     if ((cmdType >= ParcentralYFirstIndexCamPort) && (cmdType <= ParcentralYLastIndexCamPort))
                     {
-                        Int32 pc = Convert.ToInt32(MTBTool.MTBTool.ConvertCan29Long(msg, offset));
+                        Int32 pc = Convert.ToInt32(MTBTool.ConvertCan29Long(msg, offset));
                         Int32 actualIndex = (int)cmdType - (int)ParcentralYFirstIndexCamPort;
                         Int32 numberOfTL = 4;
                         Int32 numberOfCP = 3;

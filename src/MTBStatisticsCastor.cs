@@ -44,7 +44,7 @@ namespace ZENLELIO.MTB.MicControl
             if ((msg == null) || (msg.Length == 0))
                 return;
 
-            if ((msgType != CZCom_MessageType.GetReply) || (sourceAddr != ((MTBCtrlCanPortDevice)m_OwnerMicroscopeManager.Device).CanNodeAddress))
+            if ((msgType != CZCom_MessageType.msgNormal) || (sourceAddr != ((MTBCtrlCanPortDevice)m_OwnerMicroscopeManager.Device).CanNodeAddress))
                 return;
             // Only state replies of the statistics class with the warning-level subcommand, coming
             // from this stand's node, are handled.

@@ -247,14 +247,13 @@ namespace ZENLELIO.MTB.MicControl
                             // press raises the key event.
                             if (data[0] < 0x20 || data[1] == 1) break;      // up (relais on)
                             {
-                                // FromCastorIndex returns a default Key when no entry matches, and
-                                // its MTBIndex is then 0, so the check below never rejects it and
-                                // an unknown code is reported as key 0 (LoadSample).
-                                int mtbIndex = m_Keys.FromCastorIndex(data[0]).MTBIndex;
+                                // FromCastorIndex returns a default Key, with a null Name, when no
+                                // entry matches, so an unknown code raises no event.
+                                Key key = m_Keys.FromCastorIndex(data[0]);
 
-                                if (mtbIndex >= 0)
+                                if (key.Name != null)
                                 {
-                                    OnMTBKeyFunctionsExecuteEvent(mtbIndex);
+                                    OnMTBKeyFunctionsExecuteEvent(key.MTBIndex);
                                 }
                             }
                             break;
@@ -301,6 +300,10 @@ namespace ZENLELIO.MTB.MicControl
             if (m_ImmersionHandling != null)
             {
                 ((MTBImmersionHandlingCastor) m_ImmersionHandling).AnalyseMessage(msgType, destAddr, sourceAddr, cmdClass, cmdNr, cmdSubNr, PID, message);
+            }
+            if (m_Statistics != null)
+            {
+                ((MTBStatisticsCastor) m_Statistics).AnalyseMessage(msgType, destAddr, sourceAddr, cmdClass, cmdNr, cmdSubNr, PID, message);
             }
             if (m_UIController != null)
             {

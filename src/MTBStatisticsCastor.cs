@@ -72,7 +72,7 @@ namespace ZENLELIO.MTB.MicControl
         {
             object rcObj;
             // A failed read returns NotAvailable instead of throwing.
-            if (!((MTBCtrlComponent)m_OwnerMicroscopeManager).SendReadMessage((short)MTBDevice.AddrLong.MTBServer, (short)Command.State, (short)SubCommand.LifePeriodWarningLevelState, null, out rcObj))
+            if (!((MTBCtrlComponent)m_OwnerMicroscopeManager).SendReadMessage(24, (short)Command.State, (short)SubCommand.LifePeriodWarningLevelState, null, out rcObj))
                 return MTBLifePeriodWarningLevel.NotAvailable;
 
             // The level is the first byte of the reply, as in AnalyseMessage.

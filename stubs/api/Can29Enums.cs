@@ -1,5 +1,5 @@
 // Stand-in for the host's CAN29 protocol enums (namespace MTBTool): command numbers, classes,
-// sub-commands, descriptor sub-classes and indexes, and the host's bus address.
+// sub-commands, descriptor sub-classes and indexes.
 namespace MTBTool
 {
     /// <summary>
@@ -61,18 +61,7 @@ namespace MTBTool
         P_O4_3 = 111,
         C_X_O1_1 = 112,
         C_X_O4_3 = 123,
-        C_Y_O1_1 = 124,
-        C_Y_O4_3 = 135
-    }
-
-    /// <summary>
-    /// Bus addresses.
-    /// </summary>
-    public static class MTBDevice
-    {
-        public enum AddrLong
-        {
-            MTBServer = 0x10
-        }
+        C_Y_O1_1 = 136,
+        C_Y_O4_3 = 147
     }
 }

@@ -38,7 +38,7 @@ namespace MTBCan29
             {
                 return null;
             }
-            return System.Convert.ToDouble(descriptor.Value, System.Globalization.CultureInfo.InvariantCulture);
+            return MTBCtrlChangerElement.FloatAware(descriptor.Value);
         }
 
         /// <summary>

@@ -2,6 +2,7 @@
 // CAN29 components (cmdNr 80, payload starting with the component's CAN id; sub 1 position,
 // sub 2 maximum, +128 while locked), with the host's move sequence and hooks.
 using System;
+using System.Threading;
 using System.Xml;
 using CZCANSRVLib;
 using ZENLELIO.MTB.Api;
@@ -316,11 +317,19 @@ namespace ZENLELIO.MTB.MicControl
             return DoSynchronous(mode, timeout);
         }
 
+        /// <summary>
+        /// The stand's completion (on the bus thread): the position at once, so the report that
+        /// follows finds it unchanged; the completion hook on a thread of its own, because it may
+        /// wait for other commands whose answers come on the bus thread (and would starve the pool).
+        /// </summary>
         private void OnMoveCompleted(bool success, int devicePosition)
         {
             if (success)
                 OnPositionChanged(ConvertPosition(devicePosition, true));
-            OnSetPositionCompleted(success);
+            Thread completion = new Thread(() => OnSetPositionCompleted(success));
+            completion.IsBackground = true;
+            completion.Name = m_ID + " completion";
+            completion.Start();
         }
 
         protected override void AnalyseMessage(CZCom_MessageType msgType, short destAddr, short sourceAddr, short cmdClass, short cmdNr, short cmdSubNr, short PID, object message)

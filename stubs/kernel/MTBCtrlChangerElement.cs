@@ -73,7 +73,20 @@ namespace ZENLELIO.MTB.MicControl
             {
                 return null;
             }
-            return Convert.ToDouble(descriptor.Value, CultureInfo.InvariantCulture);
+            return FloatAware(descriptor.Value);
+        }
+
+        /// <summary>
+        /// A number as double; a float (the stand's type 0x10) by its shortest decimal text, so
+        /// 0.7f gives 0.7 and not 0.699999988.
+        /// </summary>
+        public static double FloatAware(object value)
+        {
+            if (value is float)
+            {
+                return double.Parse(((float)value).ToString(CultureInfo.InvariantCulture), CultureInfo.InvariantCulture);
+            }
+            return Convert.ToDouble(value, CultureInfo.InvariantCulture);
         }
 
         /// <summary>

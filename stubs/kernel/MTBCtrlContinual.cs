@@ -262,7 +262,8 @@ namespace ZENLELIO.MTB.MicControl
         }
 
         /// <summary>
-        /// Relative: position is a distance. The stand's completion gives the reached position.
+        /// Relative: position is a distance. The stand's completion echoes the request, so it gives
+        /// the reached position of an absolute move; a relative one reaches the target.
         /// </summary>
         protected virtual bool SetPositionCmd(int position, MTBCmdSetModes mode, int timeout)
         {
@@ -272,7 +273,8 @@ namespace ZENLELIO.MTB.MicControl
             m_TargetPosition = relative ? m_Position + position : position;
             OnTargetPositionChanged(m_TargetPosition);
             int device = relative ? position : UseOffset(position, UseOffsetReturn.Absolute);
-            if (!m_BaseCan29StandAloneComponent.SendPosition(device, GetPositionMoveMode(mode), timeout > 0 ? timeout : m_SyncTimeout, OnMoveCompleted))
+            Action<bool, int> completed = (success, echoed) => OnMoveCompleted(success, relative ? m_TargetPosition : UseOffset(echoed, UseOffsetReturn.FromHardware));
+            if (!m_BaseCan29StandAloneComponent.SendPosition(device, GetPositionMoveMode(mode), timeout > 0 ? timeout : m_SyncTimeout, completed))
             {
                 OnMoveCompleted(false, 0);
                 return false;
@@ -280,10 +282,10 @@ namespace ZENLELIO.MTB.MicControl
             return DoSynchronous(mode, timeout);
         }
 
-        private void OnMoveCompleted(bool success, int devicePosition)
+        private void OnMoveCompleted(bool success, int position)
         {
             if (success)
-                OnPositionChanged(UseOffset(devicePosition, UseOffsetReturn.FromHardware));
+                OnPositionChanged(position);
             m_Device.UpdateComponentIsBusy(m_ID, BusyState.Normal);
             m_SettledEvent.Set();
         }
@@ -412,20 +414,15 @@ namespace MTBKernelPollux
         }
     }
 
-    public delegate void MTBFocusMappingChangedHandler(bool enabled);
-
     /// <summary>
     /// Focus mapping: Z follows a map over the stage's X and Y. The stand keeps the map; the host
-    /// reads whether it is switched on and hears when that changes.
+    /// knows whether it is switched on.
     /// </summary>
     public class MTBFocusMapping : IMTBFocusMapping
     {
         protected readonly MTBCtrlAxis m_Focus;
         protected readonly MTBCtrlAxis m_XAxis;
         protected readonly MTBCtrlAxis m_YAxis;
-        protected bool m_Enabled;
-
-        public event MTBFocusMappingChangedHandler MTBFocusMappingChangedEvent;
 
         public MTBFocusMapping(MTBCtrlAxis focus, MTBCtrlAxis xAxis, MTBCtrlAxis yAxis)
         {
@@ -434,10 +431,7 @@ namespace MTBKernelPollux
             m_YAxis = yAxis;
         }
 
-        public bool Enabled
-        {
-            get { return m_Enabled; }
-        }
+        public bool Enabled { get; protected set; }
 
         public bool IsMonitoring { get; private set; }
 
@@ -450,16 +444,6 @@ namespace MTBKernelPollux
         {
             IsMonitoring = true;
             return true;
-        }
-
-        protected void OnEnabledChanged(bool enabled)
-        {
-            if (enabled == m_Enabled)
-                return;
-            m_Enabled = enabled;
-            MTBFocusMappingChangedHandler h = MTBFocusMappingChangedEvent;
-            if (h != null)
-                AsyncHelper.FireAndForget(m_Focus.UniqueName, h, enabled);
         }
     }
 
@@ -480,7 +464,7 @@ namespace MTBKernelPollux
             object response;
             if (!m_Focus.SendReadMessage(24, 0xA0, m_SubNr, null, out response))
                 return false;
-            OnEnabledChanged(((byte[])response)[0] != 0);
+            Enabled = ((byte[])response)[0] != 0;
             return true;
         }
 
@@ -488,7 +472,7 @@ namespace MTBKernelPollux
         {
             byte[] data = message as byte[];
             if (cmdClass == 7 && cmdSubNr == m_SubNr && data != null && data.Length > 0)
-                OnEnabledChanged(data[0] != 0);
+                Enabled = data[0] != 0;
         }
     }
 }

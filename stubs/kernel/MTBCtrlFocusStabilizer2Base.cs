@@ -78,12 +78,24 @@ namespace ZENLELIO.MTB.MicControl
             return StabilizeNowCmd(mode, timeout);
         }
 
+        public bool StabilizeNow(string clientID, MTBCmdSetModes mode, int timeout)
+        {
+            CheckNotLockedForOther(clientID);
+            return StabilizeNowCmd(mode, timeout);
+        }
+
         /// <summary>
         /// Switches periodic stabilising on or off, every period (the stand's unit).
         /// </summary>
         public bool StabilizePeriodically(MTBOnOff onOff, uint period)
         {
             CheckNotLocked();
+            return StabilizePeriodicallyCmd(onOff, period);
+        }
+
+        public bool StabilizePeriodically(string clientID, MTBOnOff onOff, uint period)
+        {
+            CheckNotLockedForOther(clientID);
             return StabilizePeriodicallyCmd(onOff, period);
         }
 
@@ -121,14 +133,22 @@ namespace ZENLELIO.MTB.MicControl
         }
 
         /// <summary>
-        /// The signal quality of the last stabilising cycle.
+        /// Sets the period for a client that may hold the lock; false when sending fails.
+        /// </summary>
+        public bool SetPeriod(string clientID, uint period)
+        {
+            CheckNotLockedForOther(clientID);
+            return SetPeriodCmd(period);
+        }
+
+        /// <summary>
+        /// The signal quality, always read from the stand (monitoring does not report it).
         /// </summary>
         public byte SignalQuality
         {
             get
             {
-                if (!IsMonitoring)
-                    m_SignalQuality = ReadSignalQuality();
+                m_SignalQuality = ReadSignalQuality();
                 return m_SignalQuality;
             }
         }

@@ -4,8 +4,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Threading;
-using CZCANSRVLib;
 using log4net;
 using ZENLELIO.MTB.Api;
 
@@ -16,8 +14,8 @@ namespace ZENLELIO.MTB.MicControl
     /// in the Create* factories and does the hardware work in the *Cmd and Read* hooks; this base
     /// runs the parts' init hooks, keeps the switch states and raises the events.
     /// Public entries: ExecuteVirtualKey, GetKeyLabel/SetKeyLabel, Set* and the getters of the five
-    /// switches (read through the Read* hooks while the manager is not monitoring, else the state
-    /// the stand's reports keep).
+    /// switches (the states InitFromHardware reads through the Read* hooks and the stand's reports
+    /// keep).
     /// </summary>
     public abstract class MTBCtrlMicroscopeManager : MTBCtrlCan29Component
     {
@@ -45,12 +43,6 @@ namespace ZENLELIO.MTB.MicControl
         protected MTBOnOff m_ParcentralCorrectionOnOff = MTBOnOff.Off;
         protected MTBOnOff m_ParcentralCorrectionSilentModeOnOff = MTBOnOff.Off;
         protected MTBOnOff m_ObjectiveCorrFocusCorrectionOnOff = MTBOnOff.Off;
-
-        /// <summary>
-        /// The thread delivering a CAN message to the manager (and through it to its parts), null
-        /// between messages.
-        /// </summary>
-        private Thread m_AnalysingThread;
 
         protected MTBParfocalParcentralValues m_ParfocalParcentralValues;
         protected MTBStatistics m_Statistics;
@@ -294,78 +286,29 @@ namespace ZENLELIO.MTB.MicControl
 
         #region Correction switches
 
-        /// <summary>
-        /// The getters read the stand only while the manager is not monitoring and not from inside
-        /// the handling of a CAN message: the parts read the switches there, and every read's
-        /// answer is itself a message to the manager.
-        /// </summary>
-        private bool ReadSwitchesFromStand
-        {
-            get { return !IsMonitoring && m_AnalysingThread != Thread.CurrentThread; }
-        }
-
-        protected override void OnCanMessageReceived(CZCom_MessageType msgType, short destAddr, short sourceAddr, short cmdClass, short cmdNr, short cmdSubNr, short PID, object message)
-        {
-            Thread previous = m_AnalysingThread;
-            m_AnalysingThread = Thread.CurrentThread;
-            try
-            {
-                base.OnCanMessageReceived(msgType, destAddr, sourceAddr, cmdClass, cmdNr, cmdSubNr, PID, message);
-            }
-            finally
-            {
-                m_AnalysingThread = previous;
-            }
-        }
-
         public MTBOnOff ParfocalCorrection
         {
-            get
-            {
-                if (m_HasParfocalCorrection && ReadSwitchesFromStand)
-                    m_ParfocalCorrectionOnOff = ReadParfocalCorrectionOnOff();
-                return m_ParfocalCorrectionOnOff;
-            }
+            get { return m_ParfocalCorrectionOnOff; }
         }
 
         public MTBOnOff ParfocalCorrectionSilentModeOnOff
         {
-            get
-            {
-                if (m_HasParfocalCorrectionSilentMode && ReadSwitchesFromStand)
-                    m_ParfocalCorrectionSilentModeOnOff = ReadParfocalCorrectionSilentModeOnOff();
-                return m_ParfocalCorrectionSilentModeOnOff;
-            }
+            get { return m_ParfocalCorrectionSilentModeOnOff; }
         }
 
         public MTBOnOff ParcentralCorrectionOnOff
         {
-            get
-            {
-                if (m_HasParcentralCorrection && ReadSwitchesFromStand)
-                    m_ParcentralCorrectionOnOff = ReadParcentralCorrectionOnOff();
-                return m_ParcentralCorrectionOnOff;
-            }
+            get { return m_ParcentralCorrectionOnOff; }
         }
 
         public MTBOnOff ParcentralCorrectionSilentModeOnOff
         {
-            get
-            {
-                if (m_HasParcentralCorrectionSilentMode && ReadSwitchesFromStand)
-                    m_ParcentralCorrectionSilentModeOnOff = ReadParcentralCorrectionSilentModeOnOff();
-                return m_ParcentralCorrectionSilentModeOnOff;
-            }
+            get { return m_ParcentralCorrectionSilentModeOnOff; }
         }
 
         public MTBOnOff ObjectiveCorrFocusCorrection
         {
-            get
-            {
-                if (m_HasObjectiveCorrFocusCorrection && ReadSwitchesFromStand)
-                    m_ObjectiveCorrFocusCorrectionOnOff = ReadObjectiveCorrFocusCorrectionOnOff();
-                return m_ObjectiveCorrFocusCorrectionOnOff;
-            }
+            get { return m_ObjectiveCorrFocusCorrectionOnOff; }
         }
 
         /// <summary>

@@ -1,5 +1,5 @@
 // Stand-in for the host's worker registry (MTBThreadPool): a registered worker is started with a
-// parameter on a thread-pool thread.
+// parameter on a thread of its own (workers wait for the stand, which would starve the .NET pool).
 using System.Collections.Generic;
 using System.Threading;
 
@@ -25,7 +25,7 @@ namespace ZENLELIO.MTB.MicControl
         }
 
         /// <summary>
-        /// Runs the worker with param on a thread-pool thread.
+        /// Runs the worker with param on a background thread of its own.
         /// </summary>
         public static void StartThread(int id, object param)
         {
@@ -34,7 +34,9 @@ namespace ZENLELIO.MTB.MicControl
             {
                 worker = s_Workers[id];
             }
-            ThreadPool.QueueUserWorkItem(worker, param);
+            Thread thread = new Thread(() => worker(param));
+            thread.IsBackground = true;
+            thread.Start();
         }
     }
 }

@@ -1,0 +1,141 @@
+using System;
+using System.Collections.Concurrent;
+using System.Linq;
+using Xunit;
+using ZENLELIO.MTB.Api;
+using ZENLELIO.MTB.MicControl;
+
+namespace MTBCastorTests
+{
+    public class DevicesTests : IClassFixture<DevicesTests.Started>
+    {
+        public sealed class Started : IDisposable
+        {
+            public readonly StandFixture F = new StandFixture();
+
+            public void Dispose()
+            {
+                F.Dispose();
+            }
+        }
+
+        private readonly StandFixture f;
+
+        public DevicesTests(Started shared)
+        {
+            f = shared.F;
+        }
+
+        private MTBCtrlMainDeviceCastor Main
+        {
+            get { return (MTBCtrlMainDeviceCastor)f.Root.Devices.Single(d => d.ID == "MTBMainDevice"); }
+        }
+
+        [Fact]
+        public void MainDeviceRaisesDecodedDescriptorChangesAndIgnoresUnknownTypeCodes()
+        {
+            ConcurrentDictionary<byte, object[]> seen = new ConcurrentDictionary<byte, object[]>();
+            Main.MTBDescriptorChangedEvent += (changed, descriptor, index, value) =>
+            {
+                if (descriptor == 0x2000)
+                    seen[index] = new object[] { changed, value };
+            };
+            object[] values = { "abc", (sbyte)-5, (byte)200, (short)-300, (ushort)60000, -70000, 3000000000u, 1.5f, -2.25 };
+            byte[] codes = { 1, 2, 3, 4, 5, 6, 7, 0x10, 0x11 };
+            f.Stand.Send(7, 0x15, 4, 0x00, 0x20, 99, 0x08, 1, 2, 3, 4);
+            for (int i = 0; i < values.Length; i++)
+            {
+                byte[] head = { 0x00, 0x20, (byte)i, codes[i] };
+                f.Stand.Send(7, 0x15, (short)(i == 0 ? 6 : 4), head.Concat(ZENLELIO.MTB.MicControl.MTBTool.ConvertCan29Data(values[i])).ToArray());
+            }
+            Assert.True(StandFixture.WaitFor(() => seen.Count >= values.Length));
+            for (int i = 0; i < values.Length; i++)
+                Assert.Equal(new object[] { i != 0, values[i] }, seen[(byte)i]);
+            Assert.False(seen.ContainsKey(99));
+
+            Assert.Equal("Reflector Beamsplitter", Main.StatisticsDeviceNames[258]);
+            Assert.Equal(36, Main.StatisticsDeviceNames.Count);
+            Assert.All(f.Root.Devices.Where(d => d.ID != "MTBMTPLoaderDevice"), d => Assert.Equal("CAS", d.ApplicationName));
+            Assert.Equal("CASTORLOADER", f.Root.Devices.Single(d => d.ID == "MTBMTPLoaderDevice").ApplicationName);
+        }
+
+        [Fact]
+        public void SerialNumberIsEmptyWhenTheStandCannotGiveIt()
+        {
+            using (StandFixture bare = new StandFixture(s => s.RemoveDescriptor(0x1000, 48)))
+            {
+                MTBCtrlMainDeviceCastor main = (MTBCtrlMainDeviceCastor)bare.Root.Devices.Single(d => d.ID == "MTBMainDevice");
+                Assert.Equal("", main.GetSerialNumber());
+            }
+        }
+
+        [Fact]
+        public void ThermostatSendsAndReadsBackConvertedTemperatures()
+        {
+            MTBCtrlOverallThermostatChannelCastor thermostat = f.Get<MTBCtrlOverallThermostatChannelCastor>("MTBOverallThermostatChannel");
+            Assert.True(thermostat.SetPosition(1000, MTBCmdSetModes.Synchronous, 2000));
+            Assert.Equal(259, f.Stand.GetPosition(31));
+            Assert.Equal(1000, thermostat.Position);
+            Assert.Equal(1000, thermostat.TargetPosition);
+        }
+
+        [Fact]
+        public void TemperatureChannelWorksOnTheStandWithoutALowerPeConComponent()
+        {
+            MTBCtrlOverallTemperatureChannelCastor channel = f.Get<MTBCtrlOverallTemperatureChannelCastor>("MTBOverallTemperatureChannel");
+            Assert.True(channel.SetPosition(370, MTBCmdSetModes.Synchronous, 2000));
+            Assert.Equal(370, f.Stand.GetPosition(32));
+            Assert.Equal(370, channel.Position);
+        }
+
+        [Fact]
+        public void SimpleChangersMoveAndReadBack()
+        {
+            string[] ids = { "MTBEmissionFilterChanger", "MTBExcitationFilterChanger", "MTBDoorChanger", "MTBBeamsplitterChanger", "MTBUVLampChanger",
+                "MTBTLLEDChanger", "MTBHalfPupilAngleChanger", "MTBRLAdjustmentGridChanger", "MTBImmersionFeedPump", "MTBImmersionRemovalPump" };
+            foreach (string id in ids)
+            {
+                MTBCtrlChanger changer = f.Get<MTBCtrlChanger>(id);
+                Assert.True(changer.SetPosition(2, MTBCmdSetModes.Synchronous, 2000), id);
+                Assert.Equal(2, changer.Position);
+                Assert.Equal(2, f.Stand.GetPosition(changer.CanID));
+                f.Stand.Send(7, 80, 1, (byte)changer.CanID, 1, 0, 0, 0);
+                Assert.True(StandFixture.WaitFor(() => changer.Position == 1), id);
+            }
+        }
+
+        [Fact]
+        public void ServosReadTheirValueFromTheStandAndFieldStopsSetIt()
+        {
+            foreach (string id in new[] { "MTBFieldStopX", "MTBFieldStopY", "MTBImmersionUsedFluidLevelSensor", "MTBImmersionFreshFluidLevelSensor", "MTBIncubationHumidifyFluidLevelSensor" })
+            {
+                MTBCtrlCan29StandAloneServo servo = f.Get<MTBCtrlCan29StandAloneServo>(id);
+                Assert.Equal(1000, servo.MaxPosition);
+                f.Stand.Send(7, 80, 1, new byte[] { (byte)servo.CanID }.Concat(BitConverter.GetBytes(654)).ToArray());
+                Assert.True(StandFixture.WaitFor(() => servo.Position == 654), id);
+                if (id.StartsWith("MTBFieldStop"))
+                {
+                    Assert.True(servo.SetPosition(400, MTBCmdSetModes.Synchronous, 2000));
+                    Assert.Equal(400, servo.Position);
+                    Assert.Equal(400, f.Stand.GetPosition(servo.CanID));
+                }
+            }
+        }
+
+        [Fact]
+        public void ObjectiveCorrectionControllerReadsTheCurrentObjectivesCalibrationValues()
+        {
+            MTBCtrlObjCorrControllerCastor_Obsolete controller = f.Get<MTBCtrlObjCorrControllerCastor_Obsolete>("MTBObjCorrController");
+            int[][] expected = { new[] { 1100, 1200 }, new[] { 2100, 2200 }, new[] { 3100, 3200 } };
+            for (int position = 1; position <= 3; position++)
+            {
+                f.Stand.Send(7, 80, 1, 1, (byte)position, 0, 0, 0);
+                Assert.True(StandFixture.WaitFor(() => controller.Objective.Position == position));
+                int cal1;
+                int? cal2;
+                controller.GetCorrCalibrationValues(out cal1, out cal2);
+                Assert.Equal(expected[position - 1], new[] { cal1, cal2.Value });
+            }
+        }
+    }
+}

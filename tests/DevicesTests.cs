@@ -7,23 +7,13 @@ using ZENLELIO.MTB.MicControl;
 
 namespace MTBCastorTests
 {
-    public class DevicesTests : IClassFixture<DevicesTests.Started>
+    public class DevicesTests : IClassFixture<StandFixture>
     {
-        public sealed class Started : IDisposable
-        {
-            public readonly StandFixture F = new StandFixture();
-
-            public void Dispose()
-            {
-                F.Dispose();
-            }
-        }
-
         private readonly StandFixture f;
 
-        public DevicesTests(Started shared)
+        public DevicesTests(StandFixture shared)
         {
-            f = shared.F;
+            f = shared;
         }
 
         private MTBCtrlMainDeviceCastor Main

@@ -39,24 +39,14 @@ namespace MTBCastorTests
         public void Open() => m_Open.Set();
     }
 
-    public class ManagerTests : IClassFixture<ManagerTests.Started>
+    public class ManagerTests : IClassFixture<StandFixture>
     {
-        public sealed class Started : IDisposable
-        {
-            public readonly StandFixture F = new StandFixture();
-
-            public void Dispose()
-            {
-                F.Dispose();
-            }
-        }
-
         private readonly StandFixture f;
         private readonly MTBCtrlMicroscopeManagerCastor mm;
 
-        public ManagerTests(Started shared)
+        public ManagerTests(StandFixture shared)
         {
-            f = shared.F;
+            f = shared;
             mm = Manager(f);
         }
 

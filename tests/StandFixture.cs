@@ -14,10 +14,14 @@ namespace MTBCastorTests
         public readonly CanBus Bus;
         public readonly MTBCtrlRoot Root;
 
+        public StandFixture() : this(null)
+        {
+        }
+
         /// <summary>
         /// prepare runs on the stand before the host starts it (e.g. older firmware).
         /// </summary>
-        public StandFixture(Action<SimulatedStand> prepare = null)
+        internal StandFixture(Action<SimulatedStand> prepare)
         {
             if (prepare != null)
                 prepare(Stand);

@@ -53,6 +53,8 @@ namespace MTBCastorExample
                 return "position " + ((MTBCtrlContinual)component).Position;
             if (component is MTBCtrlCan29StandAloneServo)
                 return "position " + ((MTBCtrlCan29StandAloneServo)component).Position + " of " + ((MTBCtrlCan29StandAloneServo)component).MaxPosition;
+            if (component is MTBCtrlIncubationTemperatureChannelME)
+                return "temperature " + ((MTBCtrlIncubationTemperatureChannelME)component).Position;
             if (component is MTBCtrlLiveCellScannerCastor)
                 return "stage " + ((MTBCtrlLiveCellScannerCastor)component).StagePosition + ", focus " + ((MTBCtrlLiveCellScannerCastor)component).FocusPosition;
             if (component is MTBCtrlMicroscopeManagerCastor)

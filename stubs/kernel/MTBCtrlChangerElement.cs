@@ -38,11 +38,6 @@ namespace ZENLELIO.MTB.MicControl
             get { return m_ElementType; }
         }
 
-        public MTBCtrlChanger Changer
-        {
-            get { return m_Changer; }
-        }
-
         public virtual void InitFromXML(XmlNode node)
         {
             m_ID = Attribute(node, "ID") ?? string.Empty;

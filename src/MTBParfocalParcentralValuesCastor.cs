@@ -82,7 +82,7 @@ namespace ZENLELIO.MTB.MicControl
                 return;
             if ((cmdNr != (short)Command.SingleParam) && (cmdNr != (short)Command.State))
                 return;
-            if (cmdClass != (short)ClassType.Service)
+            if (cmdClass != (short)ClassType.Statistics)
                 return;
             if (cmdSubNr != (short)SubCommand.Message)
                 return;
@@ -96,7 +96,7 @@ namespace ZENLELIO.MTB.MicControl
             object[] data = MTBTool.ConvertCan29Data(msg, new Type[] { typeof(ushort), typeof(byte), typeof(byte) });
             ushort subCmdClass = (ushort)data[0];
             byte cmdType = (byte)data[1];
-            if (subCmdClass != (ushort)SubCommandClass.MicMngt)
+            if (subCmdClass != (ushort)Can29SubCommandClass.MicMngt)
                 return;
             // Both changers are needed to find the current positions, so without them the reply is
             // dropped.

@@ -116,11 +116,12 @@ namespace MTBCastorTests
         public void ObjectiveCorrectionControllerReadsTheCurrentObjectivesCalibrationValues()
         {
             MTBCtrlObjCorrControllerCastor_Obsolete controller = f.Get<MTBCtrlObjCorrControllerCastor_Obsolete>("MTBObjCorrController");
-            int[][] expected = { new[] { 1100, 1200 }, new[] { 2100, 2200 }, new[] { 3100, 3200 } };
-            for (int position = 1; position <= 3; position++)
+            // Objectives 1 and 2 share the first pair; the element positions count from zero.
+            int[][] expected = { new[] { 1100, 1200 }, new[] { 1100, 1200 }, new[] { 2100, 2200 }, new[] { 3100, 3200 } };
+            for (int position = 1; position <= 4; position++)
             {
                 f.Stand.Send(7, 80, 1, 1, (byte)position, 0, 0, 0);
-                Assert.True(StandFixture.WaitFor(() => controller.Objective.Position == position));
+                Assert.True(StandFixture.WaitFor(() => controller.Objective?.Position == position - 1));
                 int cal1;
                 int? cal2;
                 controller.GetCorrCalibrationValues(out cal1, out cal2);

@@ -139,6 +139,35 @@ namespace MTBCastorTests
         }
 
         [Fact]
+        public void ARoundTripOfObjectivesMovesTheStageByEachDifferenceAndBack()
+        {
+            using (StandFixture f = new StandFixture())
+            {
+                MTBCtrlObjectiveChangerCastor n = Nosepiece(f);
+                MTBCtrlStageCastor stage = f.Get<MTBCtrlStageCastor>("MTBStage");
+                // Parcentral X/Y of objectives 1, 2, 4: 0/0, 120/-45, -80/60; silent mode keeps the user's position.
+                foreach (var (position, x, y) in new[] { (2, 10120, 19955), (4, 9920, 20060), (1, 10000, 20000) })
+                {
+                    Assert.True(n.SetPosition(position, MTBCmdSetModes.Synchronous, 3000));
+                    Assert.Equal((x, y), (f.Stand.GetPosition(stage.XAxis.CanID), f.Stand.GetPosition(stage.YAxis.CanID)));
+                    Assert.True(StandFixture.WaitFor(() => stage.XAxis.Position == 10000 && stage.YAxis.Position == 20000), $"{position}");
+                }
+            }
+        }
+
+        [Fact]
+        public void APositionOutOfRangeGivesFalseAndSendsNothing()
+        {
+            using (StandFixture f = new StandFixture())
+            {
+                MTBCtrlObjectiveChangerCastor n = Nosepiece(f);
+                Assert.False(n.SetPosition(6, MTBCmdSetModes.Synchronous, 3000));
+                Assert.False(n.SetPosition(0, MTBCmdSetModes.Synchronous, 3000));
+                Assert.Equal(-1, ChangerMsg.Index(f, 25, 80, 1, 1));
+            }
+        }
+
+        [Fact]
         public void ScannerFocusGoesToItsSafePositionAndBackWithTheParfocalDifference()
         {
             // The scanner's focus on Staining (4).

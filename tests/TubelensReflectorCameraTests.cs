@@ -127,6 +127,18 @@ namespace MTBCastorTests
         }
 
         [Fact]
+        public void ACameraPortMoveTheStandRefusesGivesFalse()
+        {
+            using (StandFixture f = new StandFixture())
+            {
+                var cp = f.Get<MTBCtrlCameraChangerCastor>("MTBCameraPortChanger");
+                f.Stand.FailNext(80, 1, 3);
+                Assert.False(cp.SetPosition(2, MTBCmdSetModes.Synchronous, 3000));
+                Assert.Equal((1, false), (cp.Position, cp.IsBusy));
+            }
+        }
+
+        [Fact]
         public void CameraPortOnOldFirmwareOnlyMoves()
         {
             // Firmware 0.04 keeps its values in the old layout.

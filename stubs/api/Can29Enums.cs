@@ -16,7 +16,6 @@ namespace MTBTool
     /// </summary>
     public enum ClassType
     {
-        Service = 7,
         Statistics = 7
     }
 
@@ -27,14 +26,6 @@ namespace MTBTool
     {
         Message = 4,
         LifePeriodWarningLevelState = 0x5E
-    }
-
-    /// <summary>
-    /// Descriptor sub-class (address) of the microscope manager's values.
-    /// </summary>
-    public enum SubCommandClass
-    {
-        MicMngt = 0x1000
     }
 
     /// <summary>

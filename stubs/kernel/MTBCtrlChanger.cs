@@ -162,6 +162,7 @@ namespace ZENLELIO.MTB.MicControl
         protected MTBCtrlChangerElement[] m_Elements = new MTBCtrlChangerElement[0];
         protected int m_SleepIfStatusByteChanged = 200;
         protected MagnificationParameters m_MagnificationParameters;
+        private volatile bool m_MoveSucceeded;
 
         public event MTBChangerPositionChangedHandler MTBPositionChangedEvent;
         public event MTBTotalMagnificationChangedHandler MTBTotalMagnificationChangedEvent;
@@ -228,11 +229,17 @@ namespace ZENLELIO.MTB.MicControl
             m_Elements[elem.Position] = elem;
         }
 
+        /// <summary>
+        /// A position outside 1..MaxPosition, or a synchronous move that the stand refuses, gives false.
+        /// </summary>
         public bool SetPosition(int position, MTBCmdSetModes mode, int timeout)
         {
             if ((m_Accessibility & MTBComponentAccessibility.Controllable) == MTBComponentAccessibility.None)
                 throw new MTBException(MTBResource.Instance.GetResString("errNotControllable"), MTBExceptionCode.DeviceIsNotControllable);
-            return SetPositionCmd(position, mode, timeout);
+            if (position < 1 || position > m_MaxPosition)
+                return false;
+            m_MoveSucceeded = true;
+            return SetPositionCmd(position, mode, timeout) && (m_MoveSucceeded || (mode & MTBCmdSetModes.Synchronous) != MTBCmdSetModes.Synchronous);
         }
 
         protected virtual bool SetPositionCmd(int position, MTBCmdSetModes mode, int timeout)
@@ -264,6 +271,7 @@ namespace ZENLELIO.MTB.MicControl
 
         protected virtual void OnSetPositionCompleted(bool success)
         {
+            m_MoveSucceeded = success;
             m_Device.UpdateComponentIsBusy(m_ID, BusyState.Normal);
             m_SettledEvent.Set();
         }

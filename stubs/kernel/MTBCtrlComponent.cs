@@ -180,8 +180,7 @@ namespace ZENLELIO.MTB.MicControl
         public virtual bool StopMonitoring(string clientID)
         {
             lock (m_MonitoringClients)
-                m_MonitoringClients.Remove(clientID);
-            return true;
+                return m_MonitoringClients.Remove(clientID);
         }
 
         public void Dispose()

@@ -1,6 +1,6 @@
 // Stand-in for the host kernel: continual axes (focus and stage axes), the stage, and the focus
 // mapping. An axis moves as a standalone CAN29 component (cmdNr 80); its user positions are the
-// stand's positions less the calibration offset.
+// stand's positions less the calibration and correction offsets.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -164,7 +164,8 @@ namespace ZENLELIO.MTB.MicControl
 
         public virtual int UseOffset(int originalValue, UseOffsetReturn returnType)
         {
-            return returnType == UseOffsetReturn.Absolute ? originalValue + m_PositionOffset : originalValue - m_PositionOffset;
+            int offset = m_PositionOffset + m_CorrectionOffset;
+            return returnType == UseOffsetReturn.Absolute ? originalValue + offset : originalValue - offset;
         }
 
         /// <summary>
@@ -194,9 +195,12 @@ namespace ZENLELIO.MTB.MicControl
 
         /// <summary>
         /// The correction (parfocal/parcentral) now applied to the axis; the previous one when known.
+        /// The stand does not move: the positions shift by the change of the correction.
         /// </summary>
         public void SetNewCorrectionOffset(int correctionOffset, int? lastCorrectionOffset)
         {
+            if (correctionOffset != m_CorrectionOffset)
+                UpdateAllPositions(correctionOffset - m_CorrectionOffset, true);
             m_CorrectionOffset = correctionOffset;
         }
 

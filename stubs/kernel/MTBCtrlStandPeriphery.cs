@@ -88,11 +88,12 @@ namespace ZENLELIO.MTB.MicControl
         }
 
         /// <summary>
-        /// The objective changer ("MTBObjectiveChanger"); null until Init or when not configured.
+        /// The objective at the objective changer's ("MTBObjectiveChanger") current position, its
+        /// Position zero-based; null until Init, when not configured or at no defined position.
         /// </summary>
-        public MTBCtrlChanger Objective
+        public MTBCtrlObjective Objective
         {
-            get { return m_Objective; }
+            get { return m_Objective != null && m_Objective.Position > 0 ? m_Objective.GetElement(m_Objective.Position - 1) as MTBCtrlObjective : null; }
         }
 
         public override void Init()
@@ -107,7 +108,7 @@ namespace ZENLELIO.MTB.MicControl
         /// </summary>
         public void GetCorrCalibrationValues(out int calCorr1, out int? calCorr2)
         {
-            if (m_Objective == null)
+            if (Objective == null)
             {
                 throw new MTBException(MTBResource.Instance.GetResString("errConfigFile"), MTBExceptionCode.ConfigFileError);
             }

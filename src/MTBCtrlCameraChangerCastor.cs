@@ -62,7 +62,7 @@ namespace ZENLELIO.MTB.MicControl
         {
             object[] param = new object[] { position, mode, timeout };
 
-            // With RetAfterExec the command runs on the caller's thread; otherwise it is queued on
+            // With Synchronous the command runs on the caller's thread; otherwise it is queued on
             // the reserved thread and completion is reported later.
             if ((mode & MTBCmdSetModes.Synchronous) == MTBCmdSetModes.Synchronous)
             {

@@ -326,7 +326,7 @@ namespace ZENLELIO.MTB.MicControl
             {
                 // The stabiliser must be stopped before a focus move, or it would keep correcting
                 // Z against the commanded motion.
-                m_DefiniteFocus.StopCmd(MTBCmdSetModes.Synchronous, 2000);
+                m_DefiniteFocus.StopCmd(MTBCmdSetModes.Absolute, 2000);
             }
 
             return base.MoveCmd(speed);
@@ -339,7 +339,7 @@ namespace ZENLELIO.MTB.MicControl
             //
             if (m_DefiniteFocus != null)
             {
-                m_DefiniteFocus.StopCmd(MTBCmdSetModes.Synchronous, 2000);
+                m_DefiniteFocus.StopCmd(MTBCmdSetModes.Absolute, 2000);
             }
 
             return base.MoveCmdRaw(speed);
@@ -355,7 +355,7 @@ namespace ZENLELIO.MTB.MicControl
             //
             if (m_DefiniteFocus != null)
             {
-                m_DefiniteFocus.StopCmd(MTBCmdSetModes.Synchronous, 2000);
+                m_DefiniteFocus.StopCmd(MTBCmdSetModes.Absolute, 2000);
             }
 
             base.OnTargetPositionChanged(targetPosition);

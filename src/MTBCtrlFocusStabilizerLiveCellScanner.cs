@@ -852,16 +852,16 @@ namespace ZENLELIO.MTB.MicControl
                 {
                     return false;
                 }
-                else
+                else if (synchronCompleted)
                 {
                     newOffset = this.m_CompletionOffset;
                     newOffsetMode = this.m_CompletionOffsetMode;
                 }
             }
 
-            // Returns true even if the synchronous wait timed out, unlike the stabilise and
-            // find-focus commands.
-            return true;
+            // Like the stabilise and find-focus commands, a synchronous wait that timed out
+            // returns false.
+            return synchronCompleted;
         }
 
         /// <summary>
@@ -902,7 +902,7 @@ namespace ZENLELIO.MTB.MicControl
             {
                 return false;
             }
-            return true;
+            return synchronCompleted;
         }
 
         /// <summary>
@@ -1090,11 +1090,9 @@ namespace ZENLELIO.MTB.MicControl
         public override bool Lock(string clientID)
         {
             if (log.IsDebugEnabled) log.Debug("Lock ID " + clientID);
-            this.m_LockingChanging = true;
             bool flag = clientID == "MainCtrl";
             // Locking again by the current owner returns false, and locking by another client
-            // throws AlreadyLocked. On these early exits m_LockingChanging stays set, so device
-            // lock reports are ignored from then on.
+            // throws AlreadyLocked.
             if (base.IsLocked)
             {
                 if (flag)
@@ -1114,6 +1112,7 @@ namespace ZENLELIO.MTB.MicControl
             {
                 throw new ZENLELIO.MTB.Api.MTBException(MTBResource.Instance.GetResString("errClientNotAvailable"), ZENLELIO.MTB.Api.MTBExceptionCode.ClientNotAvailable, new object[] { clientID });
             }
+            this.m_LockingChanging = true;
             // Only a controllable component tells the device about a client lock. The reply is not
             // checked.
             if (((this.m_Accessibility & ZENLELIO.MTB.Api.MTBComponentAccessibility.Controllable) != ZENLELIO.MTB.Api.MTBComponentAccessibility.None) && !flag)
@@ -1136,12 +1135,12 @@ namespace ZENLELIO.MTB.MicControl
         public override bool Unlock(string clientID)
         {
             if (log.IsDebugEnabled) log.Debug("Unlock ID " + clientID);
-            this.m_LockingChanging = true;
             bool flag = clientID == "MainCtrl";
             if ((!flag) && (!base.IsLockedForClient(clientID)))
             {
                 return false;
             }
+            this.m_LockingChanging = true;
             if (((this.m_Accessibility & ZENLELIO.MTB.Api.MTBComponentAccessibility.Controllable) != ZENLELIO.MTB.Api.MTBComponentAccessibility.None) && !flag)
             {
                 byte[] pids = new byte[] { (byte)this.m_CanID, 0 }; // 0 = unlock

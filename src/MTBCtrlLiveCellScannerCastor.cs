@@ -252,7 +252,8 @@ namespace ZENLELIO.MTB.MicControl
     {
       OnStagePositionChanged( position );
       m_StagePosition = position;
-      m_Stage.CalibrateCmd( xCalibrationPosition, yCalibrationPosition, UpdateStageXAxisRelatedValues, UpdateStageYAxisRelatedValues );
+      if ( xCalibrationPosition != null && yCalibrationPosition != null )
+        m_Stage.CalibrateCmd( xCalibrationPosition, yCalibrationPosition, UpdateStageXAxisRelatedValues, UpdateStageYAxisRelatedValues );
     }
     /// <summary>
     /// This only sends the request. The working state stored here changes when the device's
@@ -1031,7 +1032,7 @@ namespace ZENLELIO.MTB.MicControl
                   // state.
                   if ( locked != wasLocked )
                   {
-                    OnMTBLockingChanged( false );
+                    OnMTBLockingChanged( locked );
                     this.IsLocked = locked;
                   }
                 }
@@ -1314,7 +1315,6 @@ namespace ZENLELIO.MTB.MicControl
     {
       if ( log.IsDebugEnabled )
         log.Debug( "Lock ID " + clientID );
-      m_LockingChanging = true;
       bool fromMainCtrl = clientID == "MainCtrl";
 
       if ( this.IsLocked )
@@ -1330,6 +1330,7 @@ namespace ZENLELIO.MTB.MicControl
         throw new MTBException( MTBResource.Instance.GetResString( "errClientNotAvailable" ), //"Client not available!" ,
                     MTBExceptionCode.ClientNotAvailable,
                     clientID );
+      m_LockingChanging = true;
 
       // The lock command goes to the device only when the device is reachable and the request
       // comes from an external client.
@@ -1353,12 +1354,11 @@ namespace ZENLELIO.MTB.MicControl
     {
       if ( log.IsDebugEnabled )
         log.Debug( "Unlock ID " + clientID );
-      m_LockingChanging = true;
       bool fromMainCtrl = clientID == "MainCtrl";
 
-      // A refused unlock returns before m_LockingChanging is reset, so the flag stays set.
       if ( !fromMainCtrl && !this.IsLockedForClient( clientID ) )
         return false;
+      m_LockingChanging = true;
       if ( ( Accessibility & ( MTBComponentAccessibility.Controllable | MTBComponentAccessibility.Available ) ) != 0 && !fromMainCtrl )
       {
         byte[] dataIn = new byte[ 1 ] { 0 };

@@ -144,8 +144,8 @@ namespace ZENLELIO.MTB.MicControl
         /// <returns>The actual working state of scanner tray.</returns>
         public MTBSlideScannerTrayWorkingState GetWorkingState()
         {
-            // Reading is allowed when the changer is either ReadOnly or Accessible; throws
-            // NotControllable only when neither flag is set.
+            // Reading is allowed when the changer is either ReadOnly or Available; throws
+            // DeviceIsNotControllable only when neither flag is set.
             if ((m_Changer.Accessibility & (MTBComponentAccessibility.ReadOnly | MTBComponentAccessibility.Available)) == 0)
 				throw new MTBException(MTBResource.Instance.GetResString("errNotControllable"), MTBExceptionCode.DeviceIsNotControllable);
             // When the changer is monitoring, m_WorkingState is kept current by
@@ -164,7 +164,7 @@ namespace ZENLELIO.MTB.MicControl
         /// <param name="state">New working state.</param>
         public bool SetWorkingState(MTBSlideScannerTrayWorkingState state)
         {
-            // The same ReadOnly-or-Accessible check as GetWorkingState guards this write command.
+            // The same ReadOnly-or-Available check as GetWorkingState guards this write command.
             if ((m_Changer.Accessibility & (MTBComponentAccessibility.ReadOnly | MTBComponentAccessibility.Available)) == 0)
 				throw new MTBException(MTBResource.Instance.GetResString("errNotControllable"), MTBExceptionCode.DeviceIsNotControllable);
             return ((MTBCtrlTrayChangerCastor)m_Changer).SetWorkingStateCmd(state);

@@ -477,7 +477,7 @@ namespace ZENLELIO.MTB.MicControl
             m_StageWasOnScanPosition = ((m_Scanner.StagePosition >= MTBLiveCellScannerStagePosition.Scanning) && (m_Scanner.StagePosition <= MTBLiveCellScannerStagePosition.CompoundPanel));
             
             //check if the scanning objective is changed active
-            if ((m_Elements[m_Position - 1] is MTBCtrlObjective) && (m_Elements[targetPosition - 1] is MTBCtrlObjective))
+            if ((m_Position > 0) && (m_Elements[m_Position - 1] is MTBCtrlObjective) && (m_Elements[targetPosition - 1] is MTBCtrlObjective))
             {
                 //Get mag. of both objectives and if mag. of active == 50 and target == != 50 so wait on completion to set focus position
                 var activeObj = (MTBCtrlObjective)m_Elements[m_Position - 1];

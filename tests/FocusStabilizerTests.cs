@@ -132,6 +132,18 @@ namespace MTBCastorTests
         }
 
         [Fact]
+        public void UnansweredStopAndOffsetReturnFalse()
+        {
+            Start();
+            Assert.True(fs.SetFocusPositionOffset(2.5, MTBOffsetMode.absolut, out double offset, out MTBOffsetMode mode, 2000));
+            f.Stand.LeaveNextUnanswered(179, 10);
+            Assert.False(((IMTBFocusStabilizerLiveCellScanner)fs).Stop(Sync, 200));
+            f.Stand.LeaveNextUnanswered(179, 2);
+            Assert.False(fs.SetFocusPositionOffset(1.0, MTBOffsetMode.absolut, out offset, out mode, 200));
+            Assert.Equal(0.0, offset);
+        }
+
+        [Fact]
         public void PeriodicStabilisingAndPeriodAreSetReadAndReported()
         {
             Start();
@@ -255,6 +267,16 @@ namespace MTBCastorTests
             Assert.True(StandFixture.WaitFor(() => !fs.IsLocked));
             Logged("locked False");
             Assert.Empty(Sent(25, 17));
+        }
+
+        [Fact]
+        public void StandsLockIsMirroredAfterARefusedLock()
+        {
+            Start();
+            Assert.Throws<MTBException>(() => fs.Lock("Unknown"));
+            f.Stand.Send(7, 179, 17, 40, 1);
+            Assert.True(StandFixture.WaitFor(() => fs.IsLocked));
+            Assert.Equal("MainCtrl", fs.LockerClientID);
         }
     }
 }

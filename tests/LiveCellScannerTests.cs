@@ -231,6 +231,40 @@ namespace MTBCastorTests
         }
 
         [Fact]
+        public void TheStandsLockIsMirroredAfterARefusedLock()
+        {
+            using var f = new StandFixture();
+            var lcs = Lcs(f);
+            Assert.Throws<MTBException>(() => lcs.Lock("Nobody"));
+            f.Stand.Send(7, Mic, 66, 1, 20);
+            Wait(() => lcs.IsLocked);
+            Assert.Equal("MainCtrl", lcs.LockerClientID);
+        }
+
+        [Fact]
+        public void TheLockEventCarriesTheStandsState()
+        {
+            using var f = new StandFixture();
+            var lcs = Lcs(f);
+            var events = new ConcurrentQueue<bool>();
+            lcs.MTBLockingChangedEvent += l => events.Enqueue(l);
+            f.Stand.Send(7, Mic, 66, 1, 20);
+            Wait(() => events.Count > 0);
+            Assert.True(events.Single());
+        }
+
+        [Fact]
+        public void AStageReportWithoutCalibrationValuesKeepsTheCalibration()
+        {
+            using var f = new StandFixture();
+            var lcs = Lcs(f);
+            var stage = f.Get<MTBCtrlStageCastor>("MTBStage");
+            f.Stand.Send(7, Mic, 80, 1);
+            Wait(() => lcs.StagePosition == Stage.AfterStorage);
+            Assert.Equal((10000, 20000), (stage.XAxis.Position, stage.YAxis.Position));
+        }
+
+        [Fact]
         public void FocusIsCalibratedFromTheDescriptorAtStartAndOnItsNotification()
         {
             // focus hardware position 5000, calibration offset 1500

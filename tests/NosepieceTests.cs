@@ -178,6 +178,19 @@ namespace MTBCastorTests
         }
 
         [Fact]
+        public void AMoveFromTheUndefinedPositionSettles()
+        {
+            using (StandFixture f = new StandFixture())
+            {
+                MTBCtrlObjectiveChangerCastor n = Nosepiece(f);
+                f.Stand.Send(7, 80, 1, ChangerMsg.Move(1, 0));
+                Assert.True(StandFixture.WaitFor(() => n.Position == 0));
+                Assert.True(n.SetPosition(2, MTBCmdSetModes.Synchronous, 3000));
+                Assert.Equal((2, false), (n.Position, n.IsBusy));
+            }
+        }
+
+        [Fact]
         public void OilStopEventOnlyForADifferentState()
         {
             using (StandFixture f = new StandFixture())

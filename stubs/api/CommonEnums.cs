@@ -10,6 +10,7 @@ namespace ZENLELIO.MTB.Api
     [Flags]
     public enum MTBCmdSetModes
     {
+        Absolute = 0,
         Synchronous = 1,
         Asynchronous = 2,
         Relative = 4,

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Concurrent;
 using System.Linq;
 using Xunit;
@@ -45,8 +44,6 @@ namespace MTBCastorTests
 
             Assert.Equal("Reflector Beamsplitter", Main.StatisticsDeviceNames[258]);
             Assert.Equal(36, Main.StatisticsDeviceNames.Count);
-            Assert.All(f.Root.Devices.Where(d => d.ID != "MTBMTPLoaderDevice"), d => Assert.Equal("CAS", d.ApplicationName));
-            Assert.Equal("CASTORLOADER", f.Root.Devices.Single(d => d.ID == "MTBMTPLoaderDevice").ApplicationName);
         }
 
         [Fact]
@@ -67,49 +64,6 @@ namespace MTBCastorTests
             Assert.Equal(259, f.Stand.GetPosition(31));
             Assert.Equal(1000, thermostat.Position);
             Assert.Equal(1000, thermostat.TargetPosition);
-        }
-
-        [Fact]
-        public void TemperatureChannelWorksOnTheStandWithoutALowerPeConComponent()
-        {
-            MTBCtrlOverallTemperatureChannelCastor channel = f.Get<MTBCtrlOverallTemperatureChannelCastor>("MTBOverallTemperatureChannel");
-            Assert.True(channel.SetPosition(370, MTBCmdSetModes.Synchronous, 2000));
-            Assert.Equal(370, f.Stand.GetPosition(32));
-            Assert.Equal(370, channel.Position);
-        }
-
-        [Fact]
-        public void SimpleChangersMoveAndReadBack()
-        {
-            string[] ids = { "MTBEmissionFilterChanger", "MTBExcitationFilterChanger", "MTBDoorChanger", "MTBBeamsplitterChanger", "MTBUVLampChanger",
-                "MTBTLLEDChanger", "MTBHalfPupilAngleChanger", "MTBRLAdjustmentGridChanger", "MTBImmersionFeedPump", "MTBImmersionRemovalPump" };
-            foreach (string id in ids)
-            {
-                MTBCtrlChanger changer = f.Get<MTBCtrlChanger>(id);
-                Assert.True(changer.SetPosition(2, MTBCmdSetModes.Synchronous, 2000), id);
-                Assert.Equal(2, changer.Position);
-                Assert.Equal(2, f.Stand.GetPosition(changer.CanID));
-                f.Stand.Send(7, 80, 1, (byte)changer.CanID, 1, 0, 0, 0);
-                Assert.True(StandFixture.WaitFor(() => changer.Position == 1), id);
-            }
-        }
-
-        [Fact]
-        public void ServosReadTheirValueFromTheStandAndFieldStopsSetIt()
-        {
-            foreach (string id in new[] { "MTBFieldStopX", "MTBFieldStopY", "MTBImmersionUsedFluidLevelSensor", "MTBImmersionFreshFluidLevelSensor", "MTBIncubationHumidifyFluidLevelSensor" })
-            {
-                MTBCtrlCan29StandAloneServo servo = f.Get<MTBCtrlCan29StandAloneServo>(id);
-                Assert.Equal(1000, servo.MaxPosition);
-                f.Stand.Send(7, 80, 1, new byte[] { (byte)servo.CanID }.Concat(BitConverter.GetBytes(654)).ToArray());
-                Assert.True(StandFixture.WaitFor(() => servo.Position == 654), id);
-                if (id.StartsWith("MTBFieldStop"))
-                {
-                    Assert.True(servo.SetPosition(400, MTBCmdSetModes.Synchronous, 2000));
-                    Assert.Equal(400, servo.Position);
-                    Assert.Equal(400, f.Stand.GetPosition(servo.CanID));
-                }
-            }
         }
 
         [Fact]

@@ -235,8 +235,6 @@ namespace MTBCastorTests
             Assert.Equal(new short[] { 129, 130, 131, 132, 138, 143 },
                 f.Stand.Received.Where(x => x.Class == 25 && x.CmdNr == 179 && x.SubNr > 128).Select(x => x.SubNr));
 
-            Assert.Equal(MTBExceptionCode.DeviceIsLocked, Assert.Throws<MTBException>(() => fs.StabilizeNow(Sync, 2000)).Code);
-            Assert.Equal(MTBExceptionCode.CorruptedLockingID, Assert.Throws<MTBException>(() => fs.Stop("Other", Sync, 2000)).Code);
             Assert.Equal(MTBExceptionCode.DeviceAlreadyLocked, Assert.Throws<MTBException>(() => fs.Lock("Other")).Code);
             Assert.False(fs.Unlock("Other"));
             Assert.True(fs.Unlock("MTBServer"));

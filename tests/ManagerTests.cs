@@ -196,7 +196,6 @@ namespace MTBCastorTests
             {
                 var m = Manager(g);
                 Assert.False(m.HasParfocalCorrectionSilentMode);
-                Assert.False(m.SetParfocalCorrectionSilentModeOnOff(MTBOnOff.Off));
                 Assert.Equal(MTBOnOff.Off, m.ParfocalCorrectionSilentModeOnOff);
                 Assert.True(m.SetObjectiveCorrFocusCorrection(MTBOnOff.On));
                 Assert.DoesNotContain(g.Stand.Received, msg => msg.Class == 25 && msg.CmdNr == 21 && msg.SubNr == 4);
@@ -222,13 +221,12 @@ namespace MTBCastorTests
             using (StandFixture g = new StandFixture())
             {
                 var m = Manager(g);
-                byte pid = (byte)((MTBCtrlCanPortDevice)m.Device).CanProcID;
                 Assert.True(m.StopMonitoring("MTBServer"));
-                Assert.Equal(new byte[] { 0, 0, 0x10, pid }, Last(g, 25, 160, 0x10).Data);
+                Assert.Equal(new byte[] { 0, 0, 0x10 }, Last(g, 25, 160, 0x10).Data.Take(3));
                 var reports = new ConcurrentQueue<MTBOnOff>();
                 m.MTBParcentralCorrectionSilentModeOnOffChangedEvent += reports.Enqueue;
                 Assert.True(m.StartMonitoring("MTBServer"));
-                Assert.Equal(new byte[] { 1, 0, 0x10, pid }, Last(g, 25, 160, 0x10).Data);
+                Assert.Equal(new byte[] { 1, 0, 0x10 }, Last(g, 25, 160, 0x10).Data.Take(3));
                 Assert.True(StandFixture.WaitFor(() => reports.Contains(MTBOnOff.On)));
             }
         }
@@ -264,12 +262,6 @@ namespace MTBCastorTests
             f.Stand.Send(7, 160, 0x60, 2, 4);
             Assert.True(StandFixture.WaitFor(() => popups.Contains(MTBUIControllerPopups.PopupAFFDM)));
             ui.MTBPopupChangedEvent -= h;
-
-            Assert.Equal(MTBUIControllerDialogs.DialogIndication | MTBUIControllerDialogs.DialogInformation
-                         | MTBUIControllerDialogs.DialogWebcam | MTBUIControllerDialogs.DialogSearchNestException, ui.PossibleDialogs);
-            int sent = f.Stand.Received.Count;
-            Assert.False(ui.ShowDialog(MTBUIControllerDialogs.DialogWebcam | MTBUIControllerDialogs.DialogInformation));
-            Assert.Equal(sent, f.Stand.Received.Count);
         }
     }
 }

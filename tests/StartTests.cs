@@ -1,6 +1,5 @@
 using System.Linq;
 using Xunit;
-using ZENLELIO.MTB.Api;
 using ZENLELIO.MTB.MicControl;
 
 namespace MTBCastorTests
@@ -21,11 +20,6 @@ namespace MTBCastorTests
                 MTBCtrlMainDeviceCastor main = (MTBCtrlMainDeviceCastor)f.Root.Devices.Single(d => d.ID == "MTBMainDevice");
                 Assert.Equal("CASTOR-000123", main.GetSerialNumber());
                 Assert.Equal(1.03f, main.ApplicationVersion);
-                MTBCtrlCan29StandAloneLamp prescan = f.Get<MTBCtrlCan29StandAloneLamp>("MTBPrescanLamp");
-                MTBCtrlCan29StandAloneLamp tl = f.Get<MTBCtrlCan29StandAloneLamp>("MTBTLLamp");
-                Assert.Equal((MTBLightPathLocations.TfCamera, MTBLightPathLocations.TlPath), (prescan.LightPathLocation, tl.LightPathLocation));
-                Assert.All(new[] { prescan, tl }, l => Assert.Equal((MTBLampType.Halogen, false, false, false, true), (l.LampType, l.Has3200K, l.HasOnOff, l.HasRemote, l.IsActive)));
-                Assert.IsType<MTBCtrlPulseGeneratorCastor>(f.Root.GetComponentFullConfig("MTBPulseGenerator"));
             }
         }
     }

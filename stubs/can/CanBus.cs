@@ -25,10 +25,6 @@ namespace CZCANSRVLib
         public short PID;
         public byte[] Data = new byte[0];
 
-        public CanMessage()
-        {
-        }
-
         public CanMessage(short dest, short source, short cls, short cmdNr, short subNr, short pid, byte[] data)
         {
             Dest = dest;
@@ -64,18 +60,6 @@ namespace CZCANSRVLib
         private readonly ManualResetEvent m_Done = new ManualResetEvent(false);
         private readonly List<CanMessage> m_Answers = new List<CanMessage>();
         private int m_Completed;
-
-        public CanRequest(CanMessage message)
-        {
-            Message = message;
-        }
-
-        public CanMessage Message { get; private set; }
-
-        public bool IsCompleted
-        {
-            get { return m_Completed != 0; }
-        }
 
         /// <summary>The answers it completed with (empty before).</summary>
         public IList<CanMessage> Answers
@@ -120,9 +104,11 @@ namespace CZCANSRVLib
             public CanMessage[] Answers;
         }
 
+        /// <summary>Wait of a read in ms when the caller gives no timeout.</summary>
+        private const int ReadTimeout = 2000;
+
         private readonly ICanNode m_Stand;
         private readonly List<ICanListener> m_Listeners = new List<ICanListener>();
-        private readonly List<CanMessage> m_Sent = new List<CanMessage>();
         private readonly Queue<Item> m_Queue = new Queue<Item>();
         private readonly Thread m_Thread;
         private bool m_Stopping;
@@ -130,26 +116,10 @@ namespace CZCANSRVLib
         public CanBus(ICanNode stand)
         {
             m_Stand = stand;
-            ReadTimeout = 2000;
             m_Thread = new Thread(Run);
             m_Thread.IsBackground = true;
             m_Thread.Name = "CanBus delivery";
             m_Thread.Start();
-        }
-
-        /// <summary>Wait of a read in ms when the caller gives no timeout.</summary>
-        public int ReadTimeout { get; set; }
-
-        /// <summary>What the host sent, in order (a copy).</summary>
-        public IList<CanMessage> Sent
-        {
-            get
-            {
-                lock (m_Sent)
-                {
-                    return m_Sent.ToArray();
-                }
-            }
         }
 
         public void AddListener(ICanListener listener)
@@ -233,7 +203,7 @@ namespace CZCANSRVLib
         private CanRequest Read(short dest, short src, short cmdClass, short cmdNr, short cmdSubNr, object data, short PID, int timeout)
         {
             CanMessage msg = new CanMessage(dest, src, cmdClass, cmdNr, cmdSubNr, PID, ToBytes(data));
-            CanRequest request = new CanRequest(msg);
+            CanRequest request = new CanRequest();
             if (!Send(msg, request))
                 return null;
             if (!request.Wait(timeout > 0 ? timeout : ReadTimeout))
@@ -247,10 +217,6 @@ namespace CZCANSRVLib
             {
                 if (m_Stopping)
                     return false;
-            }
-            lock (m_Sent)
-            {
-                m_Sent.Add(msg);
             }
             try
             {

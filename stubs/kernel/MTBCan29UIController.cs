@@ -8,7 +8,7 @@
 //           9/0xA0/0x60 [kind, id, status], status 0 = shown.
 //   report: stand -> host  7/0xA0/0x60 (or 7/0x15/0x60 as the answer to a read) [kind, id]: the
 //           dialog or popup the stand shows now, converted back with ConvertToMTBDialog /
-//           ConvertToMTBPopup into CurrentDialog / CurrentPopup and their events.
+//           ConvertToMTBPopup into the dialog / popup events (and CurrentPopup).
 using CZCANSRVLib;
 using ZENLELIO.MTB.Api;
 
@@ -17,8 +17,8 @@ namespace ZENLELIO.MTB.MicControl
     /// <summary>
     /// The UI controller. A stand sets the dialogs and popups it offers (m_PossibleDialogs,
     /// m_PossiblePopups) and converts them to and from its own ids.
-    /// Public entries: PossibleDialogs, PossiblePopups, ShowDialog(dialog), ShowPopup(popup),
-    /// CurrentDialog, CurrentPopup, the two events; AnalyseMessage takes the stand's reports.
+    /// Public entries: ShowDialog(dialog), ShowPopup(popup), CurrentPopup, the two events;
+    /// AnalyseMessage takes the stand's reports.
     /// </summary>
     public abstract class MTBCan29UIController
     {
@@ -30,7 +30,6 @@ namespace ZENLELIO.MTB.MicControl
         protected MTBCtrlMicroscopeManager m_OwnerMicroscopeManager;
         protected MTBUIControllerDialogs m_PossibleDialogs;
         protected MTBUIControllerPopups m_PossiblePopups = MTBUIControllerPopups.None;
-        protected MTBUIControllerDialogs m_CurrentDialog;
         protected MTBUIControllerPopups m_CurrentPopup = MTBUIControllerPopups.None;
 
         public event MTBUIControllerDialogChangedHandler MTBDialogChangedEvent;
@@ -39,24 +38,6 @@ namespace ZENLELIO.MTB.MicControl
         protected MTBCan29UIController(MTBCtrlMicroscopeManager microscopeManager)
         {
             m_OwnerMicroscopeManager = microscopeManager;
-        }
-
-        public MTBUIControllerDialogs PossibleDialogs
-        {
-            get { return m_PossibleDialogs; }
-        }
-
-        public MTBUIControllerPopups PossiblePopups
-        {
-            get { return m_PossiblePopups; }
-        }
-
-        /// <summary>
-        /// The dialog of the stand's last report (0 before any).
-        /// </summary>
-        public MTBUIControllerDialogs CurrentDialog
-        {
-            get { return m_CurrentDialog; }
         }
 
         /// <summary>
@@ -130,7 +111,6 @@ namespace ZENLELIO.MTB.MicControl
             {
                 case KindDialog:
                     MTBUIControllerDialogs dialog = ConvertToMTBDialog(data[1]);
-                    m_CurrentDialog = dialog;
                     MTBUIControllerDialogChangedHandler dh = MTBDialogChangedEvent;
                     if (dh != null)
                         AsyncHelper.FireAndForget(m_OwnerMicroscopeManager.UniqueName, dh, dialog);

@@ -176,11 +176,6 @@ namespace ZENLELIO.MTB.MicControl
             get { return (short)m_Position; }
         }
 
-        public short MaxPosition
-        {
-            get { return m_MaxPosition; }
-        }
-
         public MagnificationParameters MagnificationParameters
         {
             get { return m_MagnificationParameters; }
@@ -419,12 +414,5 @@ namespace ZENLELIO.MTB.MicControl
         public MTBCtrlCan29StandAloneLamp(MTBCtrlDevice device) : base(device)
         {
         }
-
-        public MTBLampType LampType { get { return m_LampType; } }
-        public MTBLightPathLocations LightPathLocation { get { return m_LightPathLocation; } }
-        public bool Has3200K { get { return m_Has3200K; } }
-        public bool HasOnOff { get { return m_HasOnOff; } }
-        public bool HasRemote { get { return m_HasRemote; } }
-        public bool IsActive { get { return m_IsActive; } }
     }
 }

@@ -110,11 +110,6 @@ namespace ZENLELIO.MTB.MicControl
             get { return m_UpperSWLimit; }
         }
 
-        public MTBCalibrationModes CalibrationMode
-        {
-            get { return m_CalibrationMode; }
-        }
-
         public IDictionary<string, MTBPositionScale> PositionScales
         {
             get { return m_PositionScales; }
@@ -421,14 +416,10 @@ namespace MTBKernelPollux
     public class MTBFocusMapping : IMTBFocusMapping
     {
         protected readonly MTBCtrlAxis m_Focus;
-        protected readonly MTBCtrlAxis m_XAxis;
-        protected readonly MTBCtrlAxis m_YAxis;
 
         public MTBFocusMapping(MTBCtrlAxis focus, MTBCtrlAxis xAxis, MTBCtrlAxis yAxis)
         {
             m_Focus = focus;
-            m_XAxis = xAxis;
-            m_YAxis = yAxis;
         }
 
         public bool Enabled { get; protected set; }

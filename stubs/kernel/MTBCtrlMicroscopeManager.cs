@@ -67,16 +67,6 @@ namespace ZENLELIO.MTB.MicControl
             get { return m_KeyCount; }
         }
 
-        public bool HasLabeling
-        {
-            get { return m_HasLabeling; }
-        }
-
-        public bool HasVirtualKeyExecution
-        {
-            get { return m_HasVirtualKeyExecution; }
-        }
-
         public bool HasParfocalCorrection
         {
             get { return m_HasParfocalCorrection; }
@@ -95,11 +85,6 @@ namespace ZENLELIO.MTB.MicControl
         public bool HasParcentralCorrectionSilentMode
         {
             get { return m_HasParcentralCorrectionSilentMode; }
-        }
-
-        public bool HasObjectiveCorrFocusCorrection
-        {
-            get { return m_HasObjectiveCorrFocusCorrection; }
         }
 
         public MTBParfocalParcentralValues ParfocalParcentralValues

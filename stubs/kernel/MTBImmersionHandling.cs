@@ -9,7 +9,7 @@ namespace ZENLELIO.MTB.MicControl
     /// The immersion handling of a stand. A stand declares what it can (m_Has*), does the work in
     /// the *Cmd and Read* hooks and passes its reports to the Update* methods, which keep the state
     /// and raise the events on a change.
-    /// Public entries: Has*, CreateImmersion(mode), RemoveImmersion(mode), ImmersionAvailable,
+    /// Public entries: CreateImmersion(mode), RemoveImmersion(mode), ImmersionAvailable,
     /// ImmersionWorkingState, AutoImmersion (get/set), the three events.
     /// </summary>
     public abstract class MTBImmersionHandling
@@ -33,31 +33,6 @@ namespace ZENLELIO.MTB.MicControl
         protected MTBImmersionHandling(MTBCtrlMicroscopeManager microscopeManager)
         {
             m_OwnerMicroscopeManager = microscopeManager;
-        }
-
-        public bool HasImmersionCreation
-        {
-            get { return m_HasImmersionCreation; }
-        }
-
-        public bool HasImmersionRemoval
-        {
-            get { return m_HasImmersionRemoval; }
-        }
-
-        public bool HasImmersionPriming
-        {
-            get { return m_HasImmersionPriming; }
-        }
-
-        public bool HasImmersionRenewal
-        {
-            get { return m_HasImmersionRenewal; }
-        }
-
-        public bool HasAutoImmersion
-        {
-            get { return m_HasAutoImmersion; }
         }
 
         /// <summary>

@@ -19,7 +19,7 @@ namespace ZENLELIO.MTB.MicControl
         private static readonly ILog log = LogManager.GetLogger(typeof(MTBParfocalParcentralValues));
 
         /// <summary>
-        /// The changer positions of one combination, in the order of ComponentIDsOfValues; equal
+        /// The changer positions of one combination, in the order of m_ComponentIDsOfValues; equal
         /// when all positions are equal.
         /// </summary>
         public class ValuesKey
@@ -29,11 +29,6 @@ namespace ZENLELIO.MTB.MicControl
             public ValuesKey(params int[] positions)
             {
                 m_Positions = (int[])positions.Clone();
-            }
-
-            public int[] Positions
-            {
-                get { return (int[])m_Positions.Clone(); }
             }
 
             public override bool Equals(object obj)
@@ -109,14 +104,6 @@ namespace ZENLELIO.MTB.MicControl
             get { return m_Values; }
         }
 
-        /// <summary>
-        /// The ids of the changers whose positions make up a combination, in key order.
-        /// </summary>
-        public IList<string> ComponentIDsOfValues
-        {
-            get { return m_ComponentIDsOfValues.AsReadOnly(); }
-        }
-
         #region Init hooks (run by the manager)
 
         /// <summary>
@@ -166,7 +153,7 @@ namespace ZENLELIO.MTB.MicControl
 
         /// <summary>
         /// The values [parfocal, parcentral X, parcentral Y] of one combination (changer positions in
-        /// the order of ComponentIDsOfValues); null when the stand has none for it. Read from the
+        /// the order of m_ComponentIDsOfValues); null when the stand has none for it. Read from the
         /// stand while the manager is not monitoring or the combination is not known yet.
         /// </summary>
         public int[] GetValues(params int[] positions)

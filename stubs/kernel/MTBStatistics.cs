@@ -8,7 +8,7 @@ namespace ZENLELIO.MTB.MicControl
     /// The statistics of a stand. A stand that keeps a life-period warning level sets
     /// m_HasLifePeriodWarningLevel and reads it in ReadLifePeriodWarningLevel; its reports go
     /// through OnLifePeriodWarningLevelChanged.
-    /// Public entries: HasLifePeriodWarningLevel, LifePeriodWarningLevel, the change event.
+    /// Public entries: LifePeriodWarningLevel, the change event.
     /// </summary>
     public abstract class MTBStatistics
     {
@@ -21,11 +21,6 @@ namespace ZENLELIO.MTB.MicControl
         protected MTBStatistics(MTBCtrlMicroscopeManager microscopeManager)
         {
             m_OwnerMicroscopeManager = microscopeManager;
-        }
-
-        public bool HasLifePeriodWarningLevel
-        {
-            get { return m_HasLifePeriodWarningLevel; }
         }
 
         /// <summary>

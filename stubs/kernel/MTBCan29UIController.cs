@@ -110,17 +110,11 @@ namespace ZENLELIO.MTB.MicControl
             switch (data[0])
             {
                 case KindDialog:
-                    MTBUIControllerDialogs dialog = ConvertToMTBDialog(data[1]);
-                    MTBUIControllerDialogChangedHandler dh = MTBDialogChangedEvent;
-                    if (dh != null)
-                        AsyncHelper.FireAndForget(m_OwnerMicroscopeManager.UniqueName, dh, dialog);
+                    AsyncHelper.Raise(m_OwnerMicroscopeManager.UniqueName, MTBDialogChangedEvent, ConvertToMTBDialog(data[1]));
                     break;
                 case KindPopup:
-                    MTBUIControllerPopups popup = ConvertToMTBPopup(data[1]);
-                    m_CurrentPopup = popup;
-                    MTBUIControllerPopupChangedHandler ph = MTBPopupChangedEvent;
-                    if (ph != null)
-                        AsyncHelper.FireAndForget(m_OwnerMicroscopeManager.UniqueName, ph, popup);
+                    m_CurrentPopup = ConvertToMTBPopup(data[1]);
+                    AsyncHelper.Raise(m_OwnerMicroscopeManager.UniqueName, MTBPopupChangedEvent, m_CurrentPopup);
                     break;
                 default:
                     break;

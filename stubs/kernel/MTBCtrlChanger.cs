@@ -225,8 +225,7 @@ namespace ZENLELIO.MTB.MicControl
 
         public bool SetPosition(int position, MTBCmdSetModes mode, int timeout)
         {
-            if ((m_Accessibility & MTBComponentAccessibility.Controllable) == MTBComponentAccessibility.None)
-                throw new MTBException(MTBResource.Instance.GetResString("errNotControllable"), MTBExceptionCode.DeviceIsNotControllable);
+            CheckControllable();
             return SetPositionCmd(position, mode, timeout);
         }
 
@@ -252,9 +251,7 @@ namespace ZENLELIO.MTB.MicControl
             if (position == m_Position)
                 return;
             m_Position = position;
-            MTBChangerPositionChangedHandler h = MTBPositionChangedEvent;
-            if (h != null)
-                AsyncHelper.FireAndForget(m_UniqueName, h, position);
+            AsyncHelper.Raise(m_UniqueName, MTBPositionChangedEvent, position);
         }
 
         protected virtual void OnSetPositionCompleted(bool success)
@@ -268,9 +265,7 @@ namespace ZENLELIO.MTB.MicControl
         /// </summary>
         public virtual void UpdateTotalMagnification(MagnificationParameters magnParams)
         {
-            MTBTotalMagnificationChangedHandler h = MTBTotalMagnificationChangedEvent;
-            if (h != null)
-                AsyncHelper.FireAndForget(m_UniqueName, h, magnParams);
+            AsyncHelper.Raise(m_UniqueName, MTBTotalMagnificationChangedEvent, magnParams);
         }
     }
 

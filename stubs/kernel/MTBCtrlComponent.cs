@@ -295,18 +295,23 @@ namespace ZENLELIO.MTB.MicControl
             return true;
         }
 
+        /// <summary>
+        /// Throws when clients may not control the component.
+        /// </summary>
+        internal void CheckControllable()
+        {
+            if ((m_Accessibility & MTBComponentAccessibility.Controllable) == MTBComponentAccessibility.None)
+                throw new MTBException(MTBResource.Instance.GetResString("errNotControllable"), MTBExceptionCode.DeviceIsNotControllable);
+        }
+
         protected void OnMTBLockingChanged(bool locked)
         {
-            MTBLockingChangedHandler h = MTBLockingChangedEvent;
-            if (h != null)
-                AsyncHelper.FireAndForget(m_UniqueName, h, locked);
+            AsyncHelper.Raise(m_UniqueName, MTBLockingChangedEvent, locked);
         }
 
         protected void OnMTBError(MTBExceptionCode code, string message)
         {
-            MTBErrorHandler h = MTBErrorEvent;
-            if (h != null)
-                AsyncHelper.FireAndForget(m_UniqueName, h, code, message);
+            AsyncHelper.Raise(m_UniqueName, MTBErrorEvent, code, message);
         }
 
         protected void TraceConfigChanged(string reason, string oldValue, string newValue)

@@ -198,23 +198,17 @@ namespace ZENLELIO.MTB.MicControl
         protected void OnPositionChanged(int position)
         {
             m_Position = position;
-            MTBPositionChangedHandler h = MTBPositionChangedEvent;
-            if (h != null)
-                AsyncHelper.FireAndForget(m_UniqueName, h, position);
+            AsyncHelper.Raise(m_UniqueName, MTBPositionChangedEvent, position);
         }
 
         protected void OnSWLimitChanged(bool upper, int limit)
         {
-            MTBSWLimitChangedHandler h = MTBSWLimitChangedEvent;
-            if (h != null)
-                AsyncHelper.FireAndForget(m_UniqueName, h, upper, limit);
+            AsyncHelper.Raise(m_UniqueName, MTBSWLimitChangedEvent, upper, limit);
         }
 
         protected void OnCalibrationChanged(MTBCalibrationModes mode)
         {
-            MTBCalibrationChangedHandler h = MTBCalibrationChangedEvent;
-            if (h != null)
-                AsyncHelper.FireAndForget(m_UniqueName, h, mode);
+            AsyncHelper.Raise(m_UniqueName, MTBCalibrationChangedEvent, mode);
         }
 
         #region Soft limits

@@ -212,7 +212,7 @@ namespace ZENLELIO.MTB.MicControl
 
         public override void WriteDescriptor(string clientID, bool synchronous, ushort descriptor, ushort index, object value)
         {
-            byte[] head = new byte[] { (byte)descriptor, (byte)(descriptor >> 8), (byte)index, TypeCode(value.GetType()) };
+            byte[] head = new byte[] { (byte)descriptor, (byte)(descriptor >> 8), (byte)index, MTBCan29Descriptor.TypeCode(value.GetType()) };
             byte[] body = MTBTool.ConvertCan29Data(new object[] { value });
             byte[] data = new byte[head.Length + body.Length];
             head.CopyTo(data, 0);
@@ -230,15 +230,6 @@ namespace ZENLELIO.MTB.MicControl
             object response;
             if (!SendReadMessage(25, 21, sub, data, out response, 0))
                 throw new MTBException(MTBResource.Instance.GetResString("errWriteDescriptor"), MTBExceptionCode.Can29Failed);
-        }
-
-        private static byte TypeCode(Type type)
-        {
-            Type[] types = { typeof(string), typeof(sbyte), typeof(byte), typeof(short), typeof(ushort), typeof(int), typeof(uint) };
-            int i = Array.IndexOf(types, type);
-            if (i >= 0)
-                return (byte)(i + 1);
-            return type == typeof(float) ? (byte)0x10 : (byte)0x11;
         }
 
         /// <summary>
@@ -292,9 +283,7 @@ namespace ZENLELIO.MTB.MicControl
 
         protected void OnDescriptorChanged(bool changed, ushort descriptor, byte index, object value)
         {
-            MTBDescriptorChangedHandler h = MTBDescriptorChangedEvent;
-            if (h != null)
-                AsyncHelper.FireAndForget(m_UniqueName, h, changed, descriptor, index, value);
+            AsyncHelper.Raise(m_UniqueName, MTBDescriptorChangedEvent, changed, descriptor, index, value);
         }
     }
 }

@@ -44,12 +44,6 @@ namespace ZENLELIO.MTB.MicControl
 
         #region Checks
 
-        private void CheckControllable()
-        {
-            if ((m_Accessibility & MTBComponentAccessibility.Controllable) == MTBComponentAccessibility.None)
-                throw new MTBException(MTBResource.Instance.GetResString("errNotControllable"), MTBExceptionCode.DeviceIsNotControllable);
-        }
-
         private void CheckNotLocked()
         {
             CheckControllable();
@@ -232,27 +226,21 @@ namespace ZENLELIO.MTB.MicControl
         {
             if (onOff == m_OnOff && reason == m_Reason)
                 return;
-            MTBFocusStabilizer2PeriodicallyOnOffChangedHandler h = MTBPeriodicallyOnOffChangedEvent;
-            if (h != null)
-                AsyncHelper.FireAndForget(m_UniqueName, h, onOff, reason);
+            AsyncHelper.Raise(m_UniqueName, MTBPeriodicallyOnOffChangedEvent, onOff, reason);
         }
 
         protected void OnMTBPeriodChanged(uint period)
         {
             if (period == m_Period)
                 return;
-            MTBFocusStabilizer2PeriodChangedHandler h = MTBPeriodChangedEvent;
-            if (h != null)
-                AsyncHelper.FireAndForget(m_UniqueName, h, period);
+            AsyncHelper.Raise(m_UniqueName, MTBPeriodChangedEvent, period);
         }
 
         protected void OnMTBOperationModeChanged(MTBFocusStabilizer2OperationMode mode)
         {
             if (mode == m_OperationMode)
                 return;
-            MTBFocusStabilizer2OperationModeChangedHandler h = MTBOperationModeChangedEvent;
-            if (h != null)
-                AsyncHelper.FireAndForget(m_UniqueName, h, mode);
+            AsyncHelper.Raise(m_UniqueName, MTBOperationModeChangedEvent, mode);
         }
 
         #endregion

@@ -38,10 +38,7 @@ namespace ZENLELIO.MTB.MicControl
 
         public bool SetPosition(int position, MTBCmdSetModes mode, int timeout)
         {
-            if ((m_Accessibility & MTBComponentAccessibility.Controllable) == MTBComponentAccessibility.None)
-            {
-                throw new MTBException(MTBResource.Instance.GetResString("errNotControllable"), MTBExceptionCode.DeviceIsNotControllable);
-            }
+            CheckControllable();
             return SetPositionCmd(position, mode, timeout);
         }
 

@@ -174,15 +174,6 @@ namespace ZENLELIO.MTB.MicControl
             return true;
         }
 
-        /// <summary>
-        /// Throws when clients may not control the manager.
-        /// </summary>
-        internal void CheckControllable()
-        {
-            if ((m_Accessibility & MTBComponentAccessibility.Controllable) == MTBComponentAccessibility.None)
-                throw new MTBException(MTBResource.Instance.GetResString("errNotControllable"), MTBExceptionCode.DeviceIsNotControllable);
-        }
-
         #endregion
 
         #region Factories of the parts (a manager without a part creates nothing)
@@ -380,40 +371,32 @@ namespace ZENLELIO.MTB.MicControl
 
         protected void OnMTBParfocalCorrectionChangedEvent(MTBOnOff onOff)
         {
-            FireOnOff(MTBParfocalCorrectionChangedEvent, onOff);
+            AsyncHelper.Raise(m_UniqueName, MTBParfocalCorrectionChangedEvent, onOff);
         }
 
         protected void OnMTBParfocalCorrectionSilentModeOnOffChangedEvent(MTBOnOff onOff)
         {
-            FireOnOff(MTBParfocalCorrectionSilentModeOnOffChangedEvent, onOff);
+            AsyncHelper.Raise(m_UniqueName, MTBParfocalCorrectionSilentModeOnOffChangedEvent, onOff);
         }
 
         protected void OnMTBParcentralCorrectionOnOffChangedEvent(MTBOnOff onOff)
         {
-            FireOnOff(MTBParcentralCorrectionOnOffChangedEvent, onOff);
+            AsyncHelper.Raise(m_UniqueName, MTBParcentralCorrectionOnOffChangedEvent, onOff);
         }
 
         protected void OnMTBParcentralCorrectionSilentModeOnOffChangedEvent(MTBOnOff onOff)
         {
-            FireOnOff(MTBParcentralCorrectionSilentModeOnOffChangedEvent, onOff);
+            AsyncHelper.Raise(m_UniqueName, MTBParcentralCorrectionSilentModeOnOffChangedEvent, onOff);
         }
 
         protected void OnMTBObjectiveCorrFocusCorrectionChangedEvent(MTBOnOff onOff)
         {
-            FireOnOff(MTBObjectiveCorrFocusCorrectionChangedEvent, onOff);
+            AsyncHelper.Raise(m_UniqueName, MTBObjectiveCorrFocusCorrectionChangedEvent, onOff);
         }
 
         protected void OnMTBKeyFunctionsExecuteEvent(int keyIndex)
         {
-            MTBKeyFunctionsExecuteHandler h = MTBKeyFunctionsExecuteEvent;
-            if (h != null)
-                AsyncHelper.FireAndForget(m_UniqueName, h, keyIndex);
-        }
-
-        private void FireOnOff(MTBOnOffChangedHandler h, MTBOnOff onOff)
-        {
-            if (h != null)
-                AsyncHelper.FireAndForget(m_UniqueName, h, onOff);
+            AsyncHelper.Raise(m_UniqueName, MTBKeyFunctionsExecuteEvent, keyIndex);
         }
 
         #endregion

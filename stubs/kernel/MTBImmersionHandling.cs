@@ -157,9 +157,7 @@ namespace ZENLELIO.MTB.MicControl
             if (onOff == m_AutoImmersion)
                 return;
             m_AutoImmersion = onOff;
-            MTBOnOffChangedHandler h = MTBAutoImmersionChangedEvent;
-            if (h != null)
-                AsyncHelper.FireAndForget(m_OwnerMicroscopeManager.UniqueName, h, onOff);
+            AsyncHelper.Raise(m_OwnerMicroscopeManager.UniqueName, MTBAutoImmersionChangedEvent, onOff);
         }
 
         protected void UpdateImmersionAvailable(bool available)
@@ -167,9 +165,7 @@ namespace ZENLELIO.MTB.MicControl
             if (available == m_ImmersionAvailable)
                 return;
             m_ImmersionAvailable = available;
-            MTBImmersionAvailableChangedHandler h = MTBImmersionAvailableChangedEvent;
-            if (h != null)
-                AsyncHelper.FireAndForget(m_OwnerMicroscopeManager.UniqueName, h, available);
+            AsyncHelper.Raise(m_OwnerMicroscopeManager.UniqueName, MTBImmersionAvailableChangedEvent, available);
         }
 
         protected void UpdateImmersionWorkingState(MTBImmersionWorkingState state)
@@ -177,9 +173,7 @@ namespace ZENLELIO.MTB.MicControl
             if (state == m_ImmersionWorkingState)
                 return;
             m_ImmersionWorkingState = state;
-            MTBImmersionWorkingStateChangedHandler h = MTBImmersionWorkingStateChangedEvent;
-            if (h != null)
-                AsyncHelper.FireAndForget(m_OwnerMicroscopeManager.UniqueName, h, state);
+            AsyncHelper.Raise(m_OwnerMicroscopeManager.UniqueName, MTBImmersionWorkingStateChangedEvent, state);
         }
 
         #endregion

@@ -208,23 +208,17 @@ namespace ZENLELIO.MTB.MicControl
 
         protected void OnParfocalValueChangedEvent(int[] positions, int value)
         {
-            Fire(MTBParfocalValueChangedEvent, positions, value);
+            AsyncHelper.Raise(m_OwnerMicroscopeManager.UniqueName, MTBParfocalValueChangedEvent, positions, value);
         }
 
         protected void OnParcentralXValueChangedEvent(int[] positions, int value)
         {
-            Fire(MTBParcentralXValueChangedEvent, positions, value);
+            AsyncHelper.Raise(m_OwnerMicroscopeManager.UniqueName, MTBParcentralXValueChangedEvent, positions, value);
         }
 
         protected void OnParcentralYValueChangedEvent(int[] positions, int value)
         {
-            Fire(MTBParcentralYValueChangedEvent, positions, value);
-        }
-
-        private void Fire(MTBParfocalParcentralValueChangedHandler h, int[] positions, int value)
-        {
-            if (h != null)
-                AsyncHelper.FireAndForget(m_OwnerMicroscopeManager.UniqueName, h, positions, value);
+            AsyncHelper.Raise(m_OwnerMicroscopeManager.UniqueName, MTBParcentralYValueChangedEvent, positions, value);
         }
 
         #endregion

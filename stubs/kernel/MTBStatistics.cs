@@ -59,9 +59,7 @@ namespace ZENLELIO.MTB.MicControl
         {
             if (level == m_LifePeriodWarningLevel)
                 return;
-            MTBLifePeriodWarningLevelChangedHandler h = MTBLifePeriodWarningLevelChangedEvent;
-            if (h != null)
-                AsyncHelper.FireAndForget(m_OwnerMicroscopeManager.UniqueName, h, level);
+            AsyncHelper.Raise(m_OwnerMicroscopeManager.UniqueName, MTBLifePeriodWarningLevelChangedEvent, level);
         }
     }
 }

@@ -30,6 +30,17 @@ namespace ZENLELIO.MTB.MicControl
         }
 
         /// <summary>
+        /// Raises an event: its handlers (null when it has none) are called like FireAndForget.
+        /// </summary>
+        public static void Raise(string name, Delegate handlers, params object[] args)
+        {
+            if (handlers != null)
+            {
+                FireAndForget(name, handlers, args);
+            }
+        }
+
+        /// <summary>
         /// Calls the handler with args on a thread-pool thread.
         /// </summary>
         public static void FireAndForgetRaw(Delegate handler, params object[] args)

@@ -28,44 +28,41 @@ namespace ZENLELIO.MTB.MicControl
             }
         }
 
+        /// <summary>
+        /// The CAN29 data types by their type code: 0x01 string, 0x02 sbyte, 0x03 byte, 0x04 short,
+        /// 0x05 ushort, 0x06 int, 0x07 uint, 0x10 float, 0x11 double.
+        /// </summary>
+        private static readonly Type[] Types = { typeof(string), typeof(sbyte), typeof(byte), typeof(short), typeof(ushort), typeof(int), typeof(uint), typeof(float), typeof(double) };
+        private static readonly byte[] TypeCodes = { 0x01, 0x02, 0x03, 0x04, 0x05, 0x06, 0x07, 0x10, 0x11 };
+
+        /// <summary>
+        /// The type of a type code; null for 0 (no value) and unknown codes.
+        /// </summary>
+        public static Type TypeOf(byte code)
+        {
+            int i = Array.IndexOf(TypeCodes, code);
+            return i >= 0 ? Types[i] : null;
+        }
+
+        /// <summary>
+        /// The type code of a type; 0 for a type CAN29 has no code for.
+        /// </summary>
+        public static byte TypeCode(Type type)
+        {
+            int i = Array.IndexOf(Types, type);
+            return i >= 0 ? TypeCodes[i] : (byte)0;
+        }
+
         private static object Decode(byte[] raw)
         {
             if (raw == null || raw.Length < 4)
             {
                 return null;
             }
-            Type type;
-            switch (raw[3])
+            Type type = TypeOf(raw[3]);
+            if (type == null)
             {
-                case 0x01:
-                    type = typeof(string);
-                    break;
-                case 0x02:
-                    type = typeof(sbyte);
-                    break;
-                case 0x03:
-                    type = typeof(byte);
-                    break;
-                case 0x04:
-                    type = typeof(short);
-                    break;
-                case 0x05:
-                    type = typeof(ushort);
-                    break;
-                case 0x06:
-                    type = typeof(int);
-                    break;
-                case 0x07:
-                    type = typeof(uint);
-                    break;
-                case 0x10:
-                    type = typeof(float);
-                    break;
-                case 0x11:
-                    type = typeof(double);
-                    break;
-                default:
-                    return null;
+                return null;
             }
             try
             {

@@ -177,11 +177,6 @@ namespace ZENLELIO.MTB.MicControl
             get { return (short)m_Position; }
         }
 
-        public short MaxPosition
-        {
-            get { return m_MaxPosition; }
-        }
-
         public MagnificationParameters MagnificationParameters
         {
             get { return m_MagnificationParameters; }
@@ -230,12 +225,11 @@ namespace ZENLELIO.MTB.MicControl
         }
 
         /// <summary>
-        /// A position outside 1..MaxPosition, or a synchronous move that the stand refuses, gives false.
+        /// A position outside 1..m_MaxPosition, or a synchronous move that the stand refuses, gives false.
         /// </summary>
         public bool SetPosition(int position, MTBCmdSetModes mode, int timeout)
         {
-            if ((m_Accessibility & MTBComponentAccessibility.Controllable) == MTBComponentAccessibility.None)
-                throw new MTBException(MTBResource.Instance.GetResString("errNotControllable"), MTBExceptionCode.DeviceIsNotControllable);
+            CheckControllable();
             if (position < 1 || position > m_MaxPosition)
                 return false;
             m_MoveSucceeded = true;
@@ -264,9 +258,7 @@ namespace ZENLELIO.MTB.MicControl
             if (position == m_Position)
                 return;
             m_Position = position;
-            MTBChangerPositionChangedHandler h = MTBPositionChangedEvent;
-            if (h != null)
-                AsyncHelper.FireAndForget(m_UniqueName, h, position);
+            AsyncHelper.Raise(m_UniqueName, MTBPositionChangedEvent, position);
         }
 
         protected virtual void OnSetPositionCompleted(bool success)
@@ -281,9 +273,7 @@ namespace ZENLELIO.MTB.MicControl
         /// </summary>
         public virtual void UpdateTotalMagnification(MagnificationParameters magnParams)
         {
-            MTBTotalMagnificationChangedHandler h = MTBTotalMagnificationChangedEvent;
-            if (h != null)
-                AsyncHelper.FireAndForget(m_UniqueName, h, magnParams);
+            AsyncHelper.Raise(m_UniqueName, MTBTotalMagnificationChangedEvent, magnParams);
         }
     }
 
@@ -427,12 +417,5 @@ namespace ZENLELIO.MTB.MicControl
         public MTBCtrlCan29StandAloneLamp(MTBCtrlDevice device) : base(device)
         {
         }
-
-        public MTBLampType LampType { get { return m_LampType; } }
-        public MTBLightPathLocations LightPathLocation { get { return m_LightPathLocation; } }
-        public bool Has3200K { get { return m_Has3200K; } }
-        public bool HasOnOff { get { return m_HasOnOff; } }
-        public bool HasRemote { get { return m_HasRemote; } }
-        public bool IsActive { get { return m_IsActive; } }
     }
 }

@@ -110,11 +110,6 @@ namespace ZENLELIO.MTB.MicControl
             get { return m_UpperSWLimit; }
         }
 
-        public MTBCalibrationModes CalibrationMode
-        {
-            get { return m_CalibrationMode; }
-        }
-
         public IDictionary<string, MTBPositionScale> PositionScales
         {
             get { return m_PositionScales; }
@@ -207,23 +202,17 @@ namespace ZENLELIO.MTB.MicControl
         protected void OnPositionChanged(int position)
         {
             m_Position = position;
-            MTBPositionChangedHandler h = MTBPositionChangedEvent;
-            if (h != null)
-                AsyncHelper.FireAndForget(m_UniqueName, h, position);
+            AsyncHelper.Raise(m_UniqueName, MTBPositionChangedEvent, position);
         }
 
         protected void OnSWLimitChanged(bool upper, int limit)
         {
-            MTBSWLimitChangedHandler h = MTBSWLimitChangedEvent;
-            if (h != null)
-                AsyncHelper.FireAndForget(m_UniqueName, h, upper, limit);
+            AsyncHelper.Raise(m_UniqueName, MTBSWLimitChangedEvent, upper, limit);
         }
 
         protected void OnCalibrationChanged(MTBCalibrationModes mode)
         {
-            MTBCalibrationChangedHandler h = MTBCalibrationChangedEvent;
-            if (h != null)
-                AsyncHelper.FireAndForget(m_UniqueName, h, mode);
+            AsyncHelper.Raise(m_UniqueName, MTBCalibrationChangedEvent, mode);
         }
 
         #region Soft limits
@@ -425,14 +414,10 @@ namespace MTBKernelPollux
     public class MTBFocusMapping : IMTBFocusMapping
     {
         protected readonly MTBCtrlAxis m_Focus;
-        protected readonly MTBCtrlAxis m_XAxis;
-        protected readonly MTBCtrlAxis m_YAxis;
 
         public MTBFocusMapping(MTBCtrlAxis focus, MTBCtrlAxis xAxis, MTBCtrlAxis yAxis)
         {
             m_Focus = focus;
-            m_XAxis = xAxis;
-            m_YAxis = yAxis;
         }
 
         public bool Enabled { get; protected set; }

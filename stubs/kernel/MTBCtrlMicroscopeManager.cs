@@ -67,16 +67,6 @@ namespace ZENLELIO.MTB.MicControl
             get { return m_KeyCount; }
         }
 
-        public bool HasLabeling
-        {
-            get { return m_HasLabeling; }
-        }
-
-        public bool HasVirtualKeyExecution
-        {
-            get { return m_HasVirtualKeyExecution; }
-        }
-
         public bool HasParfocalCorrection
         {
             get { return m_HasParfocalCorrection; }
@@ -95,11 +85,6 @@ namespace ZENLELIO.MTB.MicControl
         public bool HasParcentralCorrectionSilentMode
         {
             get { return m_HasParcentralCorrectionSilentMode; }
-        }
-
-        public bool HasObjectiveCorrFocusCorrection
-        {
-            get { return m_HasObjectiveCorrFocusCorrection; }
         }
 
         public MTBParfocalParcentralValues ParfocalParcentralValues
@@ -187,15 +172,6 @@ namespace ZENLELIO.MTB.MicControl
             if (m_ParfocalParcentralValues != null)
                 return m_ParfocalParcentralValues.FinishInitialization();
             return true;
-        }
-
-        /// <summary>
-        /// Throws when clients may not control the manager.
-        /// </summary>
-        internal void CheckControllable()
-        {
-            if ((m_Accessibility & MTBComponentAccessibility.Controllable) == MTBComponentAccessibility.None)
-                throw new MTBException(MTBResource.Instance.GetResString("errNotControllable"), MTBExceptionCode.DeviceIsNotControllable);
         }
 
         #endregion
@@ -395,40 +371,32 @@ namespace ZENLELIO.MTB.MicControl
 
         protected void OnMTBParfocalCorrectionChangedEvent(MTBOnOff onOff)
         {
-            FireOnOff(MTBParfocalCorrectionChangedEvent, onOff);
+            AsyncHelper.Raise(m_UniqueName, MTBParfocalCorrectionChangedEvent, onOff);
         }
 
         protected void OnMTBParfocalCorrectionSilentModeOnOffChangedEvent(MTBOnOff onOff)
         {
-            FireOnOff(MTBParfocalCorrectionSilentModeOnOffChangedEvent, onOff);
+            AsyncHelper.Raise(m_UniqueName, MTBParfocalCorrectionSilentModeOnOffChangedEvent, onOff);
         }
 
         protected void OnMTBParcentralCorrectionOnOffChangedEvent(MTBOnOff onOff)
         {
-            FireOnOff(MTBParcentralCorrectionOnOffChangedEvent, onOff);
+            AsyncHelper.Raise(m_UniqueName, MTBParcentralCorrectionOnOffChangedEvent, onOff);
         }
 
         protected void OnMTBParcentralCorrectionSilentModeOnOffChangedEvent(MTBOnOff onOff)
         {
-            FireOnOff(MTBParcentralCorrectionSilentModeOnOffChangedEvent, onOff);
+            AsyncHelper.Raise(m_UniqueName, MTBParcentralCorrectionSilentModeOnOffChangedEvent, onOff);
         }
 
         protected void OnMTBObjectiveCorrFocusCorrectionChangedEvent(MTBOnOff onOff)
         {
-            FireOnOff(MTBObjectiveCorrFocusCorrectionChangedEvent, onOff);
+            AsyncHelper.Raise(m_UniqueName, MTBObjectiveCorrFocusCorrectionChangedEvent, onOff);
         }
 
         protected void OnMTBKeyFunctionsExecuteEvent(int keyIndex)
         {
-            MTBKeyFunctionsExecuteHandler h = MTBKeyFunctionsExecuteEvent;
-            if (h != null)
-                AsyncHelper.FireAndForget(m_UniqueName, h, keyIndex);
-        }
-
-        private void FireOnOff(MTBOnOffChangedHandler h, MTBOnOff onOff)
-        {
-            if (h != null)
-                AsyncHelper.FireAndForget(m_UniqueName, h, onOff);
+            AsyncHelper.Raise(m_UniqueName, MTBKeyFunctionsExecuteEvent, keyIndex);
         }
 
         #endregion

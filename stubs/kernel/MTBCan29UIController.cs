@@ -110,11 +110,11 @@ namespace ZENLELIO.MTB.MicControl
             switch (data[0])
             {
                 case KindDialog:
-                    AsyncHelper.Raise(m_OwnerMicroscopeManager.UniqueName, MTBDialogChangedEvent, ConvertToMTBDialog(data[1]));
+                    AsyncHelper.FireAndForget(m_OwnerMicroscopeManager.UniqueName, MTBDialogChangedEvent, ConvertToMTBDialog(data[1]));
                     break;
                 case KindPopup:
                     m_CurrentPopup = ConvertToMTBPopup(data[1]);
-                    AsyncHelper.Raise(m_OwnerMicroscopeManager.UniqueName, MTBPopupChangedEvent, m_CurrentPopup);
+                    AsyncHelper.FireAndForget(m_OwnerMicroscopeManager.UniqueName, MTBPopupChangedEvent, m_CurrentPopup);
                     break;
                 default:
                     break;

@@ -258,7 +258,7 @@ namespace ZENLELIO.MTB.MicControl
             if (position == m_Position)
                 return;
             m_Position = position;
-            AsyncHelper.Raise(m_UniqueName, MTBPositionChangedEvent, position);
+            AsyncHelper.FireAndForget(m_UniqueName, MTBPositionChangedEvent, position);
         }
 
         protected virtual void OnSetPositionCompleted(bool success)
@@ -273,7 +273,7 @@ namespace ZENLELIO.MTB.MicControl
         /// </summary>
         public virtual void UpdateTotalMagnification(MagnificationParameters magnParams)
         {
-            AsyncHelper.Raise(m_UniqueName, MTBTotalMagnificationChangedEvent, magnParams);
+            AsyncHelper.FireAndForget(m_UniqueName, MTBTotalMagnificationChangedEvent, magnParams);
         }
     }
 

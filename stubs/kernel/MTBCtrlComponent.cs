@@ -305,12 +305,12 @@ namespace ZENLELIO.MTB.MicControl
 
         protected void OnMTBLockingChanged(bool locked)
         {
-            AsyncHelper.Raise(m_UniqueName, MTBLockingChangedEvent, locked);
+            AsyncHelper.FireAndForget(m_UniqueName, MTBLockingChangedEvent, locked);
         }
 
         protected void OnMTBError(MTBExceptionCode code, string message)
         {
-            AsyncHelper.Raise(m_UniqueName, MTBErrorEvent, code, message);
+            AsyncHelper.FireAndForget(m_UniqueName, MTBErrorEvent, code, message);
         }
 
         protected void TraceConfigChanged(string reason, string oldValue, string newValue)

@@ -202,17 +202,17 @@ namespace ZENLELIO.MTB.MicControl
         protected void OnPositionChanged(int position)
         {
             m_Position = position;
-            AsyncHelper.Raise(m_UniqueName, MTBPositionChangedEvent, position);
+            AsyncHelper.FireAndForget(m_UniqueName, MTBPositionChangedEvent, position);
         }
 
         protected void OnSWLimitChanged(bool upper, int limit)
         {
-            AsyncHelper.Raise(m_UniqueName, MTBSWLimitChangedEvent, upper, limit);
+            AsyncHelper.FireAndForget(m_UniqueName, MTBSWLimitChangedEvent, upper, limit);
         }
 
         protected void OnCalibrationChanged(MTBCalibrationModes mode)
         {
-            AsyncHelper.Raise(m_UniqueName, MTBCalibrationChangedEvent, mode);
+            AsyncHelper.FireAndForget(m_UniqueName, MTBCalibrationChangedEvent, mode);
         }
 
         #region Soft limits

@@ -283,7 +283,7 @@ namespace ZENLELIO.MTB.MicControl
 
         protected void OnDescriptorChanged(bool changed, ushort descriptor, byte index, object value)
         {
-            AsyncHelper.Raise(m_UniqueName, MTBDescriptorChangedEvent, changed, descriptor, index, value);
+            AsyncHelper.FireAndForget(m_UniqueName, MTBDescriptorChangedEvent, changed, descriptor, index, value);
         }
     }
 }

@@ -226,21 +226,21 @@ namespace ZENLELIO.MTB.MicControl
         {
             if (onOff == m_OnOff && reason == m_Reason)
                 return;
-            AsyncHelper.Raise(m_UniqueName, MTBPeriodicallyOnOffChangedEvent, onOff, reason);
+            AsyncHelper.FireAndForget(m_UniqueName, MTBPeriodicallyOnOffChangedEvent, onOff, reason);
         }
 
         protected void OnMTBPeriodChanged(uint period)
         {
             if (period == m_Period)
                 return;
-            AsyncHelper.Raise(m_UniqueName, MTBPeriodChangedEvent, period);
+            AsyncHelper.FireAndForget(m_UniqueName, MTBPeriodChangedEvent, period);
         }
 
         protected void OnMTBOperationModeChanged(MTBFocusStabilizer2OperationMode mode)
         {
             if (mode == m_OperationMode)
                 return;
-            AsyncHelper.Raise(m_UniqueName, MTBOperationModeChangedEvent, mode);
+            AsyncHelper.FireAndForget(m_UniqueName, MTBOperationModeChangedEvent, mode);
         }
 
         #endregion

@@ -371,32 +371,32 @@ namespace ZENLELIO.MTB.MicControl
 
         protected void OnMTBParfocalCorrectionChangedEvent(MTBOnOff onOff)
         {
-            AsyncHelper.Raise(m_UniqueName, MTBParfocalCorrectionChangedEvent, onOff);
+            AsyncHelper.FireAndForget(m_UniqueName, MTBParfocalCorrectionChangedEvent, onOff);
         }
 
         protected void OnMTBParfocalCorrectionSilentModeOnOffChangedEvent(MTBOnOff onOff)
         {
-            AsyncHelper.Raise(m_UniqueName, MTBParfocalCorrectionSilentModeOnOffChangedEvent, onOff);
+            AsyncHelper.FireAndForget(m_UniqueName, MTBParfocalCorrectionSilentModeOnOffChangedEvent, onOff);
         }
 
         protected void OnMTBParcentralCorrectionOnOffChangedEvent(MTBOnOff onOff)
         {
-            AsyncHelper.Raise(m_UniqueName, MTBParcentralCorrectionOnOffChangedEvent, onOff);
+            AsyncHelper.FireAndForget(m_UniqueName, MTBParcentralCorrectionOnOffChangedEvent, onOff);
         }
 
         protected void OnMTBParcentralCorrectionSilentModeOnOffChangedEvent(MTBOnOff onOff)
         {
-            AsyncHelper.Raise(m_UniqueName, MTBParcentralCorrectionSilentModeOnOffChangedEvent, onOff);
+            AsyncHelper.FireAndForget(m_UniqueName, MTBParcentralCorrectionSilentModeOnOffChangedEvent, onOff);
         }
 
         protected void OnMTBObjectiveCorrFocusCorrectionChangedEvent(MTBOnOff onOff)
         {
-            AsyncHelper.Raise(m_UniqueName, MTBObjectiveCorrFocusCorrectionChangedEvent, onOff);
+            AsyncHelper.FireAndForget(m_UniqueName, MTBObjectiveCorrFocusCorrectionChangedEvent, onOff);
         }
 
         protected void OnMTBKeyFunctionsExecuteEvent(int keyIndex)
         {
-            AsyncHelper.Raise(m_UniqueName, MTBKeyFunctionsExecuteEvent, keyIndex);
+            AsyncHelper.FireAndForget(m_UniqueName, MTBKeyFunctionsExecuteEvent, keyIndex);
         }
 
         #endregion

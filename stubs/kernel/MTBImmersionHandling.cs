@@ -157,7 +157,7 @@ namespace ZENLELIO.MTB.MicControl
             if (onOff == m_AutoImmersion)
                 return;
             m_AutoImmersion = onOff;
-            AsyncHelper.Raise(m_OwnerMicroscopeManager.UniqueName, MTBAutoImmersionChangedEvent, onOff);
+            AsyncHelper.FireAndForget(m_OwnerMicroscopeManager.UniqueName, MTBAutoImmersionChangedEvent, onOff);
         }
 
         protected void UpdateImmersionAvailable(bool available)
@@ -165,7 +165,7 @@ namespace ZENLELIO.MTB.MicControl
             if (available == m_ImmersionAvailable)
                 return;
             m_ImmersionAvailable = available;
-            AsyncHelper.Raise(m_OwnerMicroscopeManager.UniqueName, MTBImmersionAvailableChangedEvent, available);
+            AsyncHelper.FireAndForget(m_OwnerMicroscopeManager.UniqueName, MTBImmersionAvailableChangedEvent, available);
         }
 
         protected void UpdateImmersionWorkingState(MTBImmersionWorkingState state)
@@ -173,7 +173,7 @@ namespace ZENLELIO.MTB.MicControl
             if (state == m_ImmersionWorkingState)
                 return;
             m_ImmersionWorkingState = state;
-            AsyncHelper.Raise(m_OwnerMicroscopeManager.UniqueName, MTBImmersionWorkingStateChangedEvent, state);
+            AsyncHelper.FireAndForget(m_OwnerMicroscopeManager.UniqueName, MTBImmersionWorkingStateChangedEvent, state);
         }
 
         #endregion

@@ -208,17 +208,17 @@ namespace ZENLELIO.MTB.MicControl
 
         protected void OnParfocalValueChangedEvent(int[] positions, int value)
         {
-            AsyncHelper.Raise(m_OwnerMicroscopeManager.UniqueName, MTBParfocalValueChangedEvent, positions, value);
+            AsyncHelper.FireAndForget(m_OwnerMicroscopeManager.UniqueName, MTBParfocalValueChangedEvent, positions, value);
         }
 
         protected void OnParcentralXValueChangedEvent(int[] positions, int value)
         {
-            AsyncHelper.Raise(m_OwnerMicroscopeManager.UniqueName, MTBParcentralXValueChangedEvent, positions, value);
+            AsyncHelper.FireAndForget(m_OwnerMicroscopeManager.UniqueName, MTBParcentralXValueChangedEvent, positions, value);
         }
 
         protected void OnParcentralYValueChangedEvent(int[] positions, int value)
         {
-            AsyncHelper.Raise(m_OwnerMicroscopeManager.UniqueName, MTBParcentralYValueChangedEvent, positions, value);
+            AsyncHelper.FireAndForget(m_OwnerMicroscopeManager.UniqueName, MTBParcentralYValueChangedEvent, positions, value);
         }
 
         #endregion

@@ -59,7 +59,7 @@ namespace ZENLELIO.MTB.MicControl
         {
             if (level == m_LifePeriodWarningLevel)
                 return;
-            AsyncHelper.Raise(m_OwnerMicroscopeManager.UniqueName, MTBLifePeriodWarningLevelChangedEvent, level);
+            AsyncHelper.FireAndForget(m_OwnerMicroscopeManager.UniqueName, MTBLifePeriodWarningLevelChangedEvent, level);
         }
     }
 }

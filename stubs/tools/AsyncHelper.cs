@@ -12,10 +12,12 @@ namespace ZENLELIO.MTB.MicControl
 
         /// <summary>
         /// Calls the handler with args on a thread-pool thread; name (the sender) is used in the
-        /// trace of an exception.
+        /// trace of an exception. An event without handlers (null) raises nothing.
         /// </summary>
         public static void FireAndForget(string name, Delegate handler, params object[] args)
         {
+            if (handler == null)
+                return;
             ThreadPool.QueueUserWorkItem(delegate(object state)
             {
                 try
@@ -27,17 +29,6 @@ namespace ZENLELIO.MTB.MicControl
                     log.Error("Event handler of " + name + " failed", ex.InnerException ?? ex);
                 }
             });
-        }
-
-        /// <summary>
-        /// Raises an event: its handlers (null when it has none) are called like FireAndForget.
-        /// </summary>
-        public static void Raise(string name, Delegate handlers, params object[] args)
-        {
-            if (handlers != null)
-            {
-                FireAndForget(name, handlers, args);
-            }
         }
 
         /// <summary>

@@ -45,8 +45,8 @@ namespace ZENLELIO.MTB.MicControl
             m_AperturePositions = new Dictionary<int, int>();
 
             // The key is objective magnification x10 times numerical aperture x100 times tube lens
-            // magnification x10, as built in SetApertureRelatedPosition; 2.5x, 0.035 and 1x give
-            // 25 * 35 * 10 = 8750. Keys must be unique, because Add throws on a duplicate.
+            // magnification x10, as built in SetApertureRelatedPosition; 5x, 0.35 and 0.5x give
+            // 50 * 35 * 5 = 8750. Keys must be unique, because Add throws on a duplicate.
             m_AperturePositions.Add(8750, 8);         //  2.5x  /  0.035
             m_AperturePositions.Add(17500, 8);        //  2.5x  /  0.07
             m_AperturePositions.Add(35000, 5);        //  2.5x  /  0.14

@@ -31,10 +31,10 @@ namespace ZENLELIO.MTB.MicControl
             m_BaseCan29StandAloneComponent.MultipleClientMonitoring = MTBCtrlCan29StandAloneChangerComponent.MultipleClientMonitoringType.StopMonitoring;
 
             // A dedicated pool thread is reserved for non-blocking position commands.
-            m_SetPositionThreadID = MTBThreadPool.RequestThread(new WaitCallback(SetPositionCmdAsync));
+            m_SetPositionThreadID = MTBThreadPool.RequestThread(new WaitCallback(p => SetPositionCmdAsync(p)));
         }
 
-        private void SetPositionCmdAsync(object param)
+        private bool SetPositionCmdAsync(object param)
         {
             int position = (int)((object[])param)[0];
             MTBCmdSetModes mode = (MTBCmdSetModes)((object[])param)[1];
@@ -44,7 +44,7 @@ namespace ZENLELIO.MTB.MicControl
             {
                 m_DefiniteFocus.StopCmd(MTBCmdSetModes.Synchronous, 2000);
             }
-            base.SetPositionCmd(position, mode, timeout);
+            return base.SetPositionCmd(position, mode, timeout);
         }
 
         public override void Init()
@@ -62,11 +62,11 @@ namespace ZENLELIO.MTB.MicControl
         {
             object[] param = new object[] { position, mode, timeout };
 
-            // With Synchronous the command runs on the caller's thread; otherwise it is queued on
-            // the reserved thread and completion is reported later.
+            // With Synchronous the command runs on the caller's thread and returns its result;
+            // otherwise it is queued on the reserved thread and completion is reported later.
             if ((mode & MTBCmdSetModes.Synchronous) == MTBCmdSetModes.Synchronous)
             {
-                SetPositionCmdAsync(param);
+                return SetPositionCmdAsync(param);
             }
             else
             {

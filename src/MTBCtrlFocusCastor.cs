@@ -150,13 +150,13 @@ namespace ZENLELIO.MTB.MicControl
                 lowerLimit = UseOffset(lowerLimit, UseOffsetReturn.FromHardware);
                 upperLimit = UseOffset(upperLimit, UseOffsetReturn.FromHardware);
 
-                // Subscribers are told before the fields change, so inside the handler
-                // m_LowerSWLimit and m_UpperSWLimit still hold the old values.
-                OnSWLimitChanged(false, lowerLimit);
-                OnSWLimitChanged(true, upperLimit);
-
+                // The fields change before subscribers are told, so inside the handler
+                // m_LowerSWLimit and m_UpperSWLimit already hold the new values.
                 m_LowerSWLimit = lowerLimit;
                 m_UpperSWLimit = upperLimit;
+
+                OnSWLimitChanged(false, lowerLimit);
+                OnSWLimitChanged(true, upperLimit);
             }
 
             // Every message that passes the filter is also forwarded to the focus map, not only
@@ -390,12 +390,10 @@ namespace ZENLELIO.MTB.MicControl
             }
 
             Interlocked.Exchange(ref m_Calibrating, 0);
-            OnCalibrationChanged(MTBCalibrationModes.PrivateAlgorithmic);
 
-
-            // Set after listeners are notified, so handlers still see the previous calibration
-            // mode.
+            // Set before listeners are notified, so handlers see the new calibration mode.
             m_CalibrationMode = MTBCalibrationModes.PrivateAlgorithmic;
+            OnCalibrationChanged(MTBCalibrationModes.PrivateAlgorithmic);
             return true;
         }
 

@@ -716,6 +716,7 @@ namespace ZENLELIO.MTB.MicControl
             m_SettledEvent.Reset();
             if (!base.SendMessage((short)25, (short)179, (short)(this.m_IsLocked ? 131 : 3), pids))
             {
+                m_Device.UpdateComponentIsBusy(m_ID, BusyState.Normal);
                 return false;
             }
             bool synchronCompleted = DoSynchronous(mode, timeout);
@@ -738,6 +739,7 @@ namespace ZENLELIO.MTB.MicControl
             m_SettledEvent.Reset();
             if (!base.SendMessage((short)25, (short)179, (short)(this.m_IsLocked ? 143 : 15), pids))
             {
+                m_Device.UpdateComponentIsBusy(m_ID, BusyState.Normal);
                 return false;
             }
             bool synchronCompleted = DoSynchronous(mode, timeout);
@@ -843,6 +845,7 @@ namespace ZENLELIO.MTB.MicControl
             m_SettledEvent.Reset();
             if (!base.SendMessage((short)25, (short)179, (short)(this.m_IsLocked ? 130 : 2), pids))
             {
+                m_Device.UpdateComponentIsBusy(m_ID, BusyState.Normal);
                 return false;
             }
             bool synchronCompleted = DoSynchronous(mode, timeout);
@@ -895,6 +898,7 @@ namespace ZENLELIO.MTB.MicControl
             m_SettledEvent.Reset();
             if (!base.SendMessage((short)25, (short)179, (short)(this.m_IsLocked ? 138 : 10), pids))
             {
+                m_Device.UpdateComponentIsBusy(m_ID, BusyState.Normal);
                 return false;
             }
             bool synchronCompleted = DoSynchronous(mode, timeout);

@@ -164,8 +164,8 @@ namespace ZENLELIO.MTB.MicControl
         /// <param name="state">New working state.</param>
         public bool SetWorkingState(MTBSlideScannerTrayWorkingState state)
         {
-            // The same ReadOnly-or-Available check as GetWorkingState guards this write command.
-            if ((m_Changer.Accessibility & (MTBComponentAccessibility.ReadOnly | MTBComponentAccessibility.Available)) == 0)
+            // This write command needs a Controllable changer; ReadOnly is not enough.
+            if ((m_Changer.Accessibility & MTBComponentAccessibility.Controllable) == 0)
 				throw new MTBException(MTBResource.Instance.GetResString("errNotControllable"), MTBExceptionCode.DeviceIsNotControllable);
             return ((MTBCtrlTrayChangerCastor)m_Changer).SetWorkingStateCmd(state);
         }

@@ -69,7 +69,7 @@ namespace ZENLELIO.MTB.MicControl
             
             this.m_DescriptorEntries = new System.Collections.Generic.Dictionary<int, MTBCan29Descriptor>();
 
-            this.m_SetPositionThreadID = MTBThreadPool.RequestThread(new System.Threading.WaitCallback(this.SetPositionCmdAsync));
+            this.m_SetPositionThreadID = MTBThreadPool.RequestThread(new System.Threading.WaitCallback(p => this.SetPositionCmdAsync(p)));
             this.m_CompletionWaitTimer = new Timer(this.OnCompletionTimerTick);
             this.m_CompletionWaitEvent = new ManualResetEvent(false);
         }
@@ -168,7 +168,7 @@ namespace ZENLELIO.MTB.MicControl
         /// Runs on the pool thread or directly; param must be the three-item array built in
         /// SetPositionCmd (position, mode, timeout), in that order.
         /// </summary>
-        private void SetPositionCmdAsync(object param)
+        private bool SetPositionCmdAsync(object param)
         {
             int position = (int)((object[])param)[0];
             MTBCmdSetModes mode = (MTBCmdSetModes)((object[])param)[1];
@@ -181,7 +181,7 @@ namespace ZENLELIO.MTB.MicControl
                 m_DefiniteFocus.StopCmd(MTBCmdSetModes.Synchronous, 2000);
             }
 
-            base.SetPositionCmd(position, mode, timeout);
+            return base.SetPositionCmd(position, mode, timeout);
         }
 
         /// <summary>
@@ -394,7 +394,7 @@ namespace ZENLELIO.MTB.MicControl
             if ((mode & MTBCmdSetModes.Synchronous) == MTBCmdSetModes.Synchronous)
             {
                 //Call Async
-                SetPositionCmdAsync(param);
+                return SetPositionCmdAsync(param);
             }
             else
             {

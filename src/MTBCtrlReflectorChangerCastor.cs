@@ -20,10 +20,13 @@ namespace ZENLELIO.MTB.MicControl
         private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
         /// <summary>
-        /// Descriptor number (int key) to MTBCan29Descriptor for the slot currently being handled;
-        /// shared by all slots and cleared before each one is read in InitFromHardware.
+        /// Descriptor number (int key) to MTBCan29Descriptor for the slot currently being handled
+        /// (m_DescriptorPosition); shared by all slots and cleared before another slot's are kept.
         /// </summary>
         protected Hashtable m_DescriptorEntries;
+
+        /// <summary>Zero-based slot whose descriptors m_DescriptorEntries holds.</summary>
+        private short m_DescriptorPosition = -1;
 
         private MTBCtrlMicroscopeManagerCastor m_MicroscopeManager;
 
@@ -40,6 +43,11 @@ namespace ZENLELIO.MTB.MicControl
         /// </summary>
         protected void DescriptorChanged(short position, byte[] msgBytes)
         {
+            if (position != m_DescriptorPosition)
+            {
+                m_DescriptorEntries.Clear();
+                m_DescriptorPosition = position;
+            }
             // Byte 2 of the message carries the descriptor number and is used as the key.
             m_DescriptorEntries[(int)msgBytes[2]] = new MTBCan29Descriptor(msgBytes);
             if (msgBytes[2] == 17)
@@ -207,6 +215,7 @@ namespace ZENLELIO.MTB.MicControl
                         if (!CreateReflectorType(null, id, null, i, true))
                         {
                             m_DescriptorEntries.Clear();
+                            m_DescriptorPosition = i;
 
                             m_DescriptorEntries[17] = new MTBCan29Descriptor(retData); //id
 

@@ -96,12 +96,12 @@ namespace ZENLELIO.MTB.MicControl
                     lowerLimit = UseOffset(lowerLimit, UseOffsetReturn.FromHardware);
                     upperLimit = UseOffset(upperLimit, UseOffsetReturn.FromHardware);
 
-                    // Listeners are notified before the fields are updated.
-                    OnSWLimitChanged(false, lowerLimit);
-                    OnSWLimitChanged(true, upperLimit);
-
+                    // The fields are updated before listeners are notified.
                     m_LowerSWLimit = lowerLimit;
                     m_UpperSWLimit = upperLimit;
+
+                    OnSWLimitChanged(false, lowerLimit);
+                    OnSWLimitChanged(true, upperLimit);
                 }
                 else
                 {
@@ -111,11 +111,11 @@ namespace ZENLELIO.MTB.MicControl
                     lowerLimit = UseOffset(lowerLimit, UseOffsetReturn.FromHardware);
                     upperLimit = UseOffset(upperLimit, UseOffsetReturn.FromHardware);
 
-                    OnSWLimitChanged(false, lowerLimit);
-                    OnSWLimitChanged(true, upperLimit);
-
                     m_LowerSWLimit = lowerLimit;
                     m_UpperSWLimit = upperLimit;
+
+                    OnSWLimitChanged(false, lowerLimit);
+                    OnSWLimitChanged(true, upperLimit);
                 }
 
             }
@@ -241,11 +241,10 @@ namespace ZENLELIO.MTB.MicControl
             }
 
             Interlocked.Exchange(ref m_Calibrating, 0);
-            OnCalibrationChanged(MTBCalibrationModes.PrivateAlgorithmic);
 
-
-            // Set after listeners are notified.
+            // Set before listeners are notified.
             m_CalibrationMode = MTBCalibrationModes.PrivateAlgorithmic;
+            OnCalibrationChanged(MTBCalibrationModes.PrivateAlgorithmic);
             return true;
         }
 

@@ -73,7 +73,7 @@ namespace ZENLELIO.MTB.MicControl
 
             // One pooled thread is reserved at construction; every asynchronous SetPositionCmd
             // reuses it.
-            m_SetPositionThreadID = MTBThreadPool.RequestThread(new WaitCallback(SetPositionCmdAsync));
+            m_SetPositionThreadID = MTBThreadPool.RequestThread(new WaitCallback(p => SetPositionCmdAsync(p)));
         }
         #endregion
 
@@ -81,7 +81,7 @@ namespace ZENLELIO.MTB.MicControl
 
         /// <summary>Is called from SetPositioncmd() in a thread context</summary>
         /// <param name="param"> Contains position, command set mode and timeout.</param>
-        private void SetPositionCmdAsync(Object param)
+        private bool SetPositionCmdAsync(Object param)
         {            
             // param must be an object[] holding {int position, MTBCmdSetModes mode, int timeout},
             // as built in SetPositionCmd.
@@ -94,7 +94,7 @@ namespace ZENLELIO.MTB.MicControl
                 m_DefiniteFocus.StopCmd(MTBCmdSetModes.Synchronous, 2000); // because there is no changer interface for defFocus (yet), we send the stop cmd directly
 
             // now we can process the request
-            base.SetPositionCmd(position, mode, timeout);
+            return base.SetPositionCmd(position, mode, timeout);
         }
         #endregion
 
@@ -225,13 +225,13 @@ namespace ZENLELIO.MTB.MicControl
 			// thread.
 			if((MTBCmdSetModes.Synchronous & mode) == MTBCmdSetModes.Synchronous)
 				// process synchronously
-				this.SetPositionCmdAsync(param);
+				return this.SetPositionCmdAsync(param);
 			else
 				// proceed the commands asynchronous on a MTBThread
 				MTBThreadPool.StartThread(m_SetPositionThreadID, param);
 
-            // Returns true once the command is dispatched, not when the move completes; the result
-            // of the base command is not reported.
+            // An asynchronous command returns true once it is dispatched, not when the move
+            // completes.
             return true;
         }
 		#endregion

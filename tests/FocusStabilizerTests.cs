@@ -107,6 +107,10 @@ namespace MTBCastorTests
             f.Stand.FailNext(179, 3, 0x61);
             Assert.False(fs.StabilizeNow(Sync, 2000));
             Logged("FocusStabilizerFocusLocked: Focus stabilizer: focus locked (error 0x61).");
+            // A command the bus cannot send leaves the stabiliser idle.
+            f.Bus.Dispose();
+            Assert.False(fs.StabilizeNow(Sync, 200));
+            Assert.False(fs.IsBusy);
         }
 
         [Fact]
@@ -268,10 +272,11 @@ namespace MTBCastorTests
         }
 
         [Fact]
-        public void StandsLockIsMirroredAfterARefusedLock()
+        public void StandsLockIsMirroredAfterARefusedLockAndUnlock()
         {
             Start();
             Assert.Throws<MTBException>(() => fs.Lock("Unknown"));
+            Assert.False(fs.Unlock("Unknown"));
             f.Stand.Send(7, 179, 17, 40, 1);
             Assert.True(StandFixture.WaitFor(() => fs.IsLocked));
             Assert.Equal("MainCtrl", fs.LockerClientID);

@@ -231,11 +231,12 @@ namespace MTBCastorTests
         }
 
         [Fact]
-        public void TheStandsLockIsMirroredAfterARefusedLock()
+        public void TheStandsLockIsMirroredAfterARefusedLockAndUnlock()
         {
             using var f = new StandFixture();
             var lcs = Lcs(f);
             Assert.Throws<MTBException>(() => lcs.Lock("Nobody"));
+            Assert.False(lcs.Unlock("Nobody"));
             f.Stand.Send(7, Mic, 66, 1, 20);
             Wait(() => lcs.IsLocked);
             Assert.Equal("MainCtrl", lcs.LockerClientID);

@@ -106,6 +106,10 @@ namespace MTBCastorTests
                 Assert.True(StandFixture.WaitFor(() => ((MTBCtrlChangerElement)rf.GetElement(3)).ID == "RF-0002"));
                 MTBCtrlReflector r = Assert.IsType<MTBCtrlReflector>(rf.GetElement(3));
                 Assert.Equal("FL Filter Set 2b", r.Name);
+                // Slot 3's long name stays with slot 3: slot 2's new id takes its own from the stand.
+                ChangerMsg.Descriptor(f, 0x1503, 17, "RF-0001");
+                Assert.True(StandFixture.WaitFor(() => ((MTBCtrlChangerElement)rf.GetElement(2)).ID == "RF-0001"));
+                Assert.Equal("Optovar 1.6x", ((MTBCtrlChangerElement)rf.GetElement(2)).Name);
             }
         }
 
